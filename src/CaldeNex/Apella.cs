@@ -1,8 +1,6 @@
 using System.Text;
 using System.Data;
 using BJ.DB;
-using Vertragssuche.Vertrag;
-using Vertragssuche.ImportExportHelper;
 
 namespace CaldeNex
 {
@@ -77,7 +75,7 @@ namespace CaldeNex
 
         public override VertraegeManager GetVertraegeManager()
         {
-            return new Vertragssuche.VertrageManagerFonds(dtImport);
+            return new VertrageManagerFonds(dtImport);
         }
 
         /// <summary>

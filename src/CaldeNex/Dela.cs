@@ -33,7 +33,7 @@ public class Dela : ProvImporto
 		// gives -25, while Lastschrift 0 takes Gutschrift.
 		for (int i = 0; i < dt.Rows.Count; i++)
 		{
-			dt.Rows[i]["Netto"] = ((dt.Rows[i]["Lastschrift"] != null) &&  // Lastschrift ist nie null, nur die Tabellezelle kann leere Werte haben
+			dt.Rows[i]["Netto"] = ((dt.Rows[i]["Lastschrift"] != DBNull.Value) &&  // Lastschrift ist nie null, nur die Tabellezelle kann leere Werte haben
 								  (Math.Abs(Convert.ToDecimal(dt.Rows[i]["Lastschrift"])) > 0)) ?
 								  dt.Rows[i]["Lastschrift"] : dt.Rows[i]["Gutschrift"];
 		}

@@ -1,7 +1,6 @@
 using System.Text;
 using System.Data;
 using BJ.DB;
-using Vertragssuche.Vertrag;
 
 namespace CaldeNex
 {
@@ -90,7 +89,7 @@ namespace CaldeNex
         /// </summary>
         public override VertraegeManager GetVertraegeManager()
         {
-            return new Vertragssuche.VertrageManagerFonds(dtImport);
+            return new VertrageManagerFonds(dtImport);
         }
 
         /// <summary>

@@ -1,4 +1,3 @@
-using BJ.DB;
 using System.Data;
 using System.Text;
 

@@ -3,8 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text;
 using System.Data;
-using Vertragssuche;
-using Vertragssuche.Vertrag;
 using BJ.DB;
 
 namespace CaldeNex

@@ -1,7 +1,6 @@
 using System.Data;
 using System.Text;
 using BJ.DB;
-using BJ.Sys;
 
 namespace CaldeNex
 {
@@ -58,7 +57,7 @@ namespace CaldeNex
             RepalceTrim(dt, 13);
 
             //Zeilen ohne SNR loeschen
-            dt.RemoveRows((r) => "".Equals(r["PoliceNr"]));
+            dt.RemoveRows((r) => "".Equals(r["PoliceNr"].ToString()));
         }
         protected override void NormalizeProv(DataTable dt)
         {

@@ -1,13 +1,10 @@
 using System;
 using System.Data;
 using System.Collections.Generic;
-using System.Runtime.InteropServices;
 using BJ.DB;
 using Alnolin.DBSpecial.Helper;
-using Alnolin.DBSpecial.Infrastructure;
 using BJ.Sys;
 using BJ.Collections;
-using Microsoft.Extensions.Configuration;
 using System.Linq;
 
 namespace CaldeNex

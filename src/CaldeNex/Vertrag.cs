@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using System.Data;
 using System.Data.Common;
 using System.Linq;
-using BJ;
 using BJ.Collections;
 using BJ.DB;
 
@@ -75,12 +74,12 @@ public class Vertrag
 
         if(row.ContainsColumns("VN_Vorname"))
         {
-            VN_Vorname = row.Get<string>(null, "VN_Vorname");
+            VN_Vorname = row.Get<string>("VN_Vorname", null);
         }
 
         if(row.ContainsColumns("VN_Name"))
         {
-            VN_Name = row.Get<string>(null, "VN_Name");
+            VN_Name = row.Get<string>("VN_Name", null);
         }
 
         if (row.ContainsColumns("Antragsdatum"))

@@ -1,4 +1,3 @@
-using Alnolin.DBSpecial.Helper;
 using System;
 using System.Data;
 

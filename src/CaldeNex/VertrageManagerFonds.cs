@@ -1,12 +1,11 @@
 using BJ.DB;
 using Alnolin.DBSpecial.Helper;
-using Alnolin.DBSpecial.Infrastructure;
 using BJ.Sys;
 using System;
 using System.Collections.Generic;
 using System.Data;
 using System.Data.Common;
-using System.Data.SqlClient;
+using Microsoft.Data.SqlClient;
 using System.Linq;
 using BJ.Collections;
 

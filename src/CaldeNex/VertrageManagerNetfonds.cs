@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Data;
-using System.Data.SqlClient;
+using Microsoft.Data.SqlClient;
 using System.Data.Common;
 using Alnolin.DBSpecial.Helper;
 using BJ.Sys;
@@ -80,9 +80,9 @@ namespace CaldeNex
       AND  NOT n.DepotNr IN(SELECT DepotNr FROM #t2);
      
       SELECT DISTINCT a.ID, a.Einheiten, a.DepotNr AS nDepotnummer, a.Wkn AS nWkn, a.Vorname AS nVorname, a.Nachname AS nNachname, 
-      a.Policenummer AS PoliceNr, a.Antragsnummer, a.Antragsdatum, ISNULL(a.Vermittlerprozente, 0) AS VermProz, vi.Gruppe AS StatusGruppe,
+      a.Policenummer AS PoliceNr, a.Antragsnummer, a.Antragsdatum, ISNULL(a.Vermittlerprozente, 0) AS VermProz, vs.Status, vi.Gruppe AS StatusGruppe,
       a.Nachname AS VN_Name, a.Vorname AS VN_Vorname, a.Zahlweise, a.Wkn AS ProduktWkn, a.Mandanten, v.Mitarbeiter2 AS AV2, k.Mitarbeiter AS KB1, a.Produkte As Produkt, 
-      kp.KundenID, av1.Status As AV1Status
+      kp.KundenID, av1.Status As AV1Status, (SELECT CASE WHEN m1.Taetigkeit = 'Regionalbestand' THEN 1 ELSE 0 END FROM Mitarbeiter AS m1 WHERE m1.ID = k.Mitarbeiter) AS KB1_IsRegionalbestand
       FROM( 
         SELECT * FROM #t1 
         UNION 

@@ -1,7 +1,6 @@
 using BJ.DB;
 using System.Data;
 using System.Text;
-using Vertragssuche.ImportExportHelper;
 
 namespace CaldeNex
 {

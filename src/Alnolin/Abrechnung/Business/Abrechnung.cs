@@ -1,5 +1,3 @@
-using Alnolin.DBSpecial.Helper;
-
 namespace Alnolin.Abrechnung.Business;
 
 public abstract class BaseAbrechnung

@@ -1,6 +1,4 @@
 using System;
-using Alnolin.Abrechnung.Business;
-using Vertragssuche;
 
 namespace Alnolin.Abrechnung.Business
 {
@@ -10,11 +8,11 @@ namespace Alnolin.Abrechnung.Business
 
 		/// <summary>
 		/// Gross and net are scaled by Faktor, so the reserve scales with them. Direktprovision is
-		/// not passed, so it stays null.
+		/// passed as null, so it stays null.
 		/// </summary>
 		public Ausgangsstorno(Vertrag v, Freigabe f, Ausgang AltProvision, decimal Faktor, String UserName)
 			: base(v, f, AltProvision.GeldeingangsmandantenID, AltProvision.MitarbeiterID, AltProvision.Bruttoprovision * Faktor, AltProvision.Nettoprovision * Faktor, AltProvision.Beteiligungsart,
-				AltProvision.Quelle, AltProvision.Rolle, UserName: UserName)
+				AltProvision.Quelle, AltProvision.Rolle, Direktprovision: null, UserName: UserName)
 		{
 			// Provisionsart comes from f, so the reversed record's kind is kept here.
 			StornierteProvisionsart = AltProvision.Provisionsart;

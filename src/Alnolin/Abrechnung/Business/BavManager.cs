@@ -1,6 +1,4 @@
-using BJ.Chronos;
 using BJ.DB;
-using BJ.Sys;
 using Alnolin.DBSpecial.Helper;
 using System.Data;
 

@@ -10,7 +10,11 @@ public enum Beteiligungsarten
     O = 'O',
     Z = 'Z',
     A = 'A',
-    P = 'P'
+    P = 'P',
+    FdlMitEigenprov = E,
+    FdlOhneEigenprov = T,
+    Override = O,
+    NichtAnBP = P
 }
 
 public enum Provisionsrollen

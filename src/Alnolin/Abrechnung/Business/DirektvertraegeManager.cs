@@ -1,6 +1,5 @@
 using BJ.Chronos;
 using BJ.DB;
-using BJ.Sys;
 using Alnolin.DBSpecial.Helper;
 using System.Data;
 

@@ -1,6 +1,4 @@
 using System;
-using Alnolin.Abrechnung.Business;
-using Vertragssuche;
 
 namespace Alnolin.Abrechnung.Business
 {

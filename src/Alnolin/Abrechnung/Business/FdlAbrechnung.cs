@@ -1,6 +1,4 @@
 using System;
-using Alnolin.DMS.Core5;
-using ixvaro;
 using static Alnolin.Abrechnung.Business.Beteiligungsarten;
 using System.Linq;
 

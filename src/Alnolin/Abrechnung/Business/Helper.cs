@@ -1,27 +1,12 @@
-using BJ;
 using BJ.Collections;
 using BJ.DB;
 using BJ.Mathematik;
-using BJ.SQL;
-using bjoernj.BJ5.Kommunikation.Mail;
-using Alnolin.Abrechnung;
-using Alnolin.DBSpecial.Infrastructure;
-using Alnolin.DMS.Core5;
 using Microsoft.Data.SqlClient;
 using System.Collections.Concurrent;
 using System.Data;
 using System.Data.Common;
 using System.Diagnostics;
 using System.Text.RegularExpressions;
-using System.Xml.Serialization;
-using VorverarbeitungS;
-using Vertragssuche;
-using Vertragssuche.Gesellschaft;
-using Vertragssuche.Person;
-using Vertragssuche.SuchTool;
-using Vertragssuche.Vertrag;
-using static bjoernj.BJ5.Common.StringOperation;
-using BJVertragssuche = Vertragssuche.Vertrag;
 namespace Alnolin.Abrechnung.Business
 {
     public class Helper

@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using Vertragssuche.Abrechnung;
 
 namespace Alnolin.Abrechnung.Business
 {

@@ -1,5 +1,4 @@
 using System;
-using Vertragssuche;
 
 namespace Alnolin.Abrechnung.Business
 {

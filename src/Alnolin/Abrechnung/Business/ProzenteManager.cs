@@ -1,7 +1,6 @@
 using BJ.Chronos;
 using BJ.Collections;
 using BJ.DB;
-using BJ.Sys;
 using Alnolin.DBSpecial.Helper;
 using System.Data;
 

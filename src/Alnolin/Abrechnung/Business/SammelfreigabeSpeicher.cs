@@ -1,7 +1,6 @@
 using System.Data;
 using System.Data.Common;
 using Microsoft.Data.SqlClient;
-using BJ.DB;
 
 namespace Alnolin.Abrechnung.Business;
 
@@ -12,7 +11,7 @@ internal static class SammelfreigabeSpeicher
         SqlBulkCopyOptions.CheckConstraints | SqlBulkCopyOptions.KeepNulls | SqlBulkCopyOptions.FireTriggers;
 
     internal static void Speichern(DbConnection connection, IReadOnlyList<Freigabe> freigaben, string username) =>
-        Speichern(connection, freigaben, username, null);
+        Speichern(connection, freigaben, username, vorCommit: null);
 
     internal static void Speichern(DbConnection connection, IReadOnlyList<Freigabe> freigaben,
                                    string username,

@@ -1,6 +1,4 @@
-using BJ;
 using BJ.DB;
-using System.Collections;
 using System.Data;
 using System.Data.Common;
 

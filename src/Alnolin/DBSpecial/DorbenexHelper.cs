@@ -1,0 +1,31 @@
+using System.Data.Common;
+
+namespace Alnolin.DBSpecial.Helper
+{
+    /// <summary>
+    /// Vergibt IDs über die Tabelle tabellen, die je Tabelle die höchste vergebene ID (maxid) hält.
+    /// </summary>
+    public static class DorbenexHelper
+    {
+        /// <summary>
+        /// Reserviert die nächste ID der Tabelle: maxid wird in einer Anweisung um eins erhöht, so dass
+        /// gleichzeitige Aufrufer nie dieselbe ID erhalten. Mit transaction läuft die Reservierung in
+        /// dieser Transaktion und wird mit ihr zurückgenommen.
+        /// </summary>
+        public static decimal GetNewID(string table, DbConnection connection, DbTransaction? transaction)
+        {
+            using DbCommand command = connection.CreateCommand();
+            command.Transaction = transaction;
+            // OUTPUT deleted.maxid returns the value before the increment, so the new ID is one more.
+            command.CommandText = "UPDATE tabellen SET maxid=maxid+1 OUTPUT deleted.maxid WHERE name=@Name";
+            DbParameter name = command.CreateParameter();
+            name.ParameterName = "@Name";
+            name.Value = table;
+            command.Parameters.Add(name);
+            object? maxid = command.ExecuteScalar();
+            if (maxid == null || maxid is DBNull)
+                throw new InvalidOperationException($"Die Tabelle {table} hat keinen Eintrag in tabellen.");
+            return Convert.ToDecimal(maxid) + 1;
+        }
+    }
+}
