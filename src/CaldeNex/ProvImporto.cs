@@ -31,8 +31,10 @@ public abstract class ProvImporto
     /// <summary>
     /// Die Codepages (1252) der Gesellschaftsdateien werden vor dem ersten Importer bereitgestellt.
     /// </summary>
+#pragma warning disable CA2255 // Die Importer rufen Encoding.GetEncoding(1252) schon in den Argumenten des Basiskonstruktors auf.
     [ModuleInitializer]
     internal static void RegistriereCodepages() => Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
+#pragma warning restore CA2255
 
     public string Importdatei { get; }
     public string Username { get; }
