@@ -19,11 +19,7 @@ namespace Alnolin.Abrechnung.Buchungen
     [XmlAttribute]
     public Arten Art { get; set; }
 
-    /// <summary>
-    /// The pattern is greedy. On one line, "{A} {B}" forms a single match from the first brace to
-    /// the last.
-    /// </summary>
-    static readonly Regex re = new Regex(@"\{(.*)\}", RegexOptions.Compiled);
+    static readonly Regex re = new Regex(@"\{([^{}]*)\}", RegexOptions.Compiled);
     /// <summary>
     /// Fills placeholders of the form {Key} or {Key#Width} from Ersatzliste. Unknown keys, and
     /// widths that are not numbers, leave the placeholder as it is.
@@ -47,14 +43,12 @@ namespace Alnolin.Abrechnung.Buchungen
           int width = 0;
           if (int.TryParse(padd, out width))
           {
-            // re.Replace replaces every placeholder still in rt with this one value, not only the
-            // current match.
-            rt = re.Replace(rt, Ersatzliste[k].Pad(width, '0', true));
+            rt = rt.Replace(m.Value, Ersatzliste[k].Pad(width, '0', true));
           }
         }
         else
         {
-          rt = re.Replace(rt, Ersatzliste[k]);
+          rt = rt.Replace(m.Value, Ersatzliste[k]);
         }
       }
       return rt;

@@ -66,6 +66,7 @@ public class Abrechnung : Base
     {
         DateTime abrechnungsdatum = DateTime.Now;
         using DbConnection connection = ConnectionManager.GetConnection();
+        using IDisposable sperre = AbrechnungsAusfuehrung.TryEnter(connection) ?? throw AbrechnungsException.Fachlich("Es läuft bereits eine Abrechnung!");
         List<Freigabe> freigaben = Freigabe.Laden(connection, "Mandanten = @Mandant AND Abrechdatum IS NULL", "@Mandant", MandantenID);
         var dm = new DataManager(freigaben.Select(f => f.VertragsID), [MandantenID]);
         var ergebnis = new MandantenAbrechnung();

@@ -196,8 +196,9 @@ public class Vertrag
     /// <summary>
     /// Prüft je Vertrag, was einer Freigabe der Provisionsart entgegensteht: fehlende Formel, fehlende
     /// Mitarbeiterstufe in der Struktur von AV1 und AV2, offene Antragsservices, überfällige
-    /// Serviceaufträge und bei SP ein fehlendes unterschriebenes Gesprächsprotokoll des Kunden (außer bei
-    /// Kunden, die dafür ignoriert werden). Jeder Vertrag bekommt einen Eintrag, auch ohne Probleme.
+    /// Serviceaufträge, eine noch nicht abgerechnete Freigabe der Provisionsart und bei SP ein
+    /// fehlendes unterschriebenes Gesprächsprotokoll des Kunden (außer bei Kunden, die dafür ignoriert
+    /// werden). Jeder Vertrag bekommt einen Eintrag, auch ohne Probleme.
     /// </summary>
     public static ProvInfosAll CheckProvAll(string provisionsart, decimal[] vertragsIDs)
     {
@@ -211,6 +212,8 @@ public class Vertrag
         HashSet<decimal> ueberfaellig = new ServiceauftragCheck(vertragsIDs).Ueberfaellige();
         using DbConnection connection = ConnectionManager.GetConnection();
         var ignoriert = new KundenIgnorierKlasse(connection);
+        var offeneFreigaben = new VertragsIndex();
+        offeneFreigaben.Load(connection);
         var protokolle = AuftragsGespraechsprotokolle.Lade(connection, dm.Vertraege.Values.Select(v => v.Kunde));
 
         foreach (decimal id in vertragsIDs)
@@ -235,6 +238,8 @@ public class Vertrag
                 Melde("Es gibt einen offenen Antragsservice.");
             if (ueberfaellig.Contains(id))
                 Melde($"Ein Serviceauftrag ist seit mindestens {ServiceauftragCheck.MAX_SA_ALTER} Tagen überfällig.");
+            if (offeneFreigaben[id, provisionsart])
+                Melde($"Es gibt bereits eine nicht abgerechnete Freigabe der Provisionsart {provisionsart}.");
             if (f.IsSP && !ignoriert.IsIgnore(v.Kunde) && protokolle[v.Kunde] != GPStatus.Signiert)
                 Melde(protokolle[v.Kunde] switch
                 {
