@@ -38,16 +38,7 @@ public sealed class TestDatenbank : IDisposable
     public void Ausfuehren(string sql, params object[] parameter)
     {
         using var connection = ConnectionManager.GetConnection();
-        using var command = connection.CreateCommand();
-        command.CommandText = sql;
-        for (int i = 0; i < parameter.Length; i += 2)
-        {
-            var p = command.CreateParameter();
-            p.ParameterName = (string)parameter[i];
-            p.Value = parameter[i + 1] ?? DBNull.Value;
-            command.Parameters.Add(p);
-        }
-        command.ExecuteNonQuery();
+        connection.Fill(sql, parameter);
     }
 
     public DataTable Lesen(string sql)

@@ -4,10 +4,10 @@ namespace BJ.Chronos;
 /// <summary>Zeitraum mit eingeschlossenem Beginn und Ende.</summary>
 public class Zeitraum
 {
-    public DateTime Beginn { get; }
-    public DateTime Ende { get; }
+    private readonly DateTime Beginn;
+    private readonly DateTime Ende;
     /// <summary>Nur das Datum zählt: der ganze Endtag gehört dazu, die Uhrzeit ist egal.</summary>
-    public bool GanzeTage { get; }
+    private readonly bool GanzeTage;
 
     public Zeitraum(DateTime beginn, DateTime ende) : this(beginn, ende, false) { }
 
