@@ -8,20 +8,23 @@ namespace Alnolin.DBSpecial.Helper
     public static class DorbenexHelper
     {
         /// <summary>
-        /// Reserviert die nächste ID der Tabelle: maxid wird in einer Anweisung um eins erhöht, so dass
-        /// gleichzeitige Aufrufer nie dieselbe ID erhalten. Mit transaction läuft die Reservierung in
-        /// dieser Transaktion und wird mit ihr zurückgenommen.
+        /// Reserviert die nächste ID der Tabelle, mit anzahl einen Block, und liefert dessen erste ID: maxid
+        /// wird in einer Anweisung erhöht, so dass gleichzeitige Aufrufer nie dieselbe ID erhalten. Mit
+        /// transaction läuft die Reservierung in dieser Transaktion und wird mit ihr zurückgenommen.
         /// </summary>
-        public static decimal GetNewID(string table, DbConnection connection, DbTransaction? transaction)
+        public static decimal GetNewID(string table, DbConnection connection, DbTransaction? transaction, int anzahl = 1)
         {
             using DbCommand command = connection.CreateCommand();
             command.Transaction = transaction;
             // OUTPUT deleted.maxid returns the value before the increment, so the new ID is one more.
-            command.CommandText = "UPDATE tabellen SET maxid=maxid+1 OUTPUT deleted.maxid WHERE name=@Name";
-            DbParameter name = command.CreateParameter();
-            name.ParameterName = "@Name";
-            name.Value = table;
-            command.Parameters.Add(name);
+            command.CommandText = "UPDATE tabellen SET maxid=maxid+@Anzahl OUTPUT deleted.maxid WHERE name=@Name";
+            foreach (var (parameter, wert) in new (string, object)[] { ("@Anzahl", anzahl), ("@Name", table) })
+            {
+                DbParameter p = command.CreateParameter();
+                p.ParameterName = parameter;
+                p.Value = wert;
+                command.Parameters.Add(p);
+            }
             object? maxid = command.ExecuteScalar();
             if (maxid == null || maxid is DBNull)
                 throw new InvalidOperationException($"Die Tabelle {table} hat keinen Eintrag in tabellen.");

@@ -184,14 +184,9 @@ public class Abrechnung : Base
         if (buchungen.Count == 0)
             return;
 
-        using (DbCommand command = Befehl(connection, transaction, "UPDATE tabellen SET maxid=maxid+@Anzahl OUTPUT deleted.maxid WHERE name=@Name", "@Anzahl", buchungen.Count, "@Name", tabelle))
-        {
-            object maxid = command.ExecuteScalar();
-            if (maxid is null or DBNull)
-                throw new InvalidOperationException($"Die Tabelle {tabelle} hat keinen Eintrag in tabellen.");
-            for (int i = 0; i < buchungen.Count; i++)
-                buchungen[i].ID = Convert.ToDecimal(maxid) + i + 1;
-        }
+        decimal ersteID = DorbenexHelper.GetNewID(tabelle, connection, transaction, buchungen.Count);
+        for (int i = 0; i < buchungen.Count; i++)
+            buchungen[i].ID = ersteID + i;
 
         using DataTable daten = ProvisionsManager.CreateTransport(buchungen);
         if (daten.Columns.Contains("Beteiligungsart"))
@@ -215,7 +210,10 @@ public class Abrechnung : Base
         bulk.WriteToServer(daten);
     }
 
-    private static DbCommand Befehl(DbConnection connection, DbTransaction transaction, string sql, params object[] parameter)
+    /// <summary>
+    /// Ein Befehl in der Transaktion, Parameter paarweise: Name, Wert (null wird NULL).
+    /// </summary>
+    internal static DbCommand Befehl(DbConnection connection, DbTransaction? transaction, string sql, params object[] parameter)
     {
         DbCommand command = connection.CreateCommand();
         command.Transaction = transaction;

@@ -103,16 +103,10 @@ public class Freigabe
         using DataTable daten = SammelfreigabeSpeicher.ErstelleDaten([this], username);
         daten.Rows[0]["ID"] = ID;
         var spalten = daten.Columns.Cast<DataColumn>().ToList();
-        using DbCommand command = connection.CreateCommand();
-        command.CommandText = "INSERT INTO Provisionseingang (" + string.Join(", ", spalten.Select(s => s.ColumnName)) +
-                              ") VALUES (" + string.Join(", ", spalten.Select(s => "@" + s.ColumnName)) + ")";
-        foreach (DataColumn spalte in spalten)
-        {
-            DbParameter p = command.CreateParameter();
-            p.ParameterName = "@" + spalte.ColumnName;
-            p.Value = daten.Rows[0][spalte];
-            command.Parameters.Add(p);
-        }
+        using DbCommand command = Abrechnung.Befehl(connection, null,
+            "INSERT INTO Provisionseingang (" + string.Join(", ", spalten.Select(s => s.ColumnName)) +
+            ") VALUES (" + string.Join(", ", spalten.Select(s => "@" + s.ColumnName)) + ")",
+            [.. spalten.SelectMany(s => new[] { "@" + s.ColumnName, daten.Rows[0][s] })]);
         command.ExecuteNonQuery();
         Username = username;
     }
