@@ -12,12 +12,13 @@ public class FormelTests
     {
         using var db = new TestDatenbank();
         // Formel 1 nach ihrem Faktor geändert, Namen gemischt geschrieben (erst in Großschreibung gleiche Variablen);
-        // Formel 2 seit ihrem Faktor unverändert; Formel 3 ohne Faktordatum und nicht berechenbar.
+        // Formel 2 seit ihrem Faktor unverändert; Formel 3 ohne Faktordatum und nicht berechenbar; Formel 4 mit Funktion.
         db.Ausfuehren(@"
 INSERT INTO Provisionsformel (ID, Mandanten, Produkte, Provisionsart, beginn, ende, Eingang, Ausgang, Faktor, FaktorDatum, UpdateDatum) VALUES
   (1, 1, 5, 'SP', '2000-01-01', '2099-12-31', 'Jahresbeitrag * laufzeit * 0.04', 'JAHRESBEITRAG * Laufzeit * 0.03', 'alt', '2024-01-01', '2024-05-01'),
   (2, 1, 5, 'EAP', '2000-01-01', '2099-12-31', 'Jahresbeitrag', 'Jahresbeitrag * 2', 'alt', '2024-05-01', '2024-01-01'),
-  (3, 1, 5, 'LFP', '2000-01-01', '2099-12-31', '(Jahresbeitrag', 'Jahresbeitrag', NULL, NULL, '2024-01-01');");
+  (3, 1, 5, 'LFP', '2000-01-01', '2099-12-31', '(Jahresbeitrag', 'Jahresbeitrag', NULL, NULL, '2024-01-01'),
+  (4, 1, 5, 'BP', '2000-01-01', '2099-12-31', 'Jahresbeitrag * Laufzeit', 'IIF(Laufzeit > 10 AND Jahresbeitrag > 0, Jahresbeitrag * Laufzeit * 0.5, Jahresbeitrag * Laufzeit * 0.5)', NULL, NULL, '2024-01-01');");
         var stichtag = new DateTime(2024, 6, 1);
         Assert.Equal("Faktor veraltet", Provisionsformel.Laden(5, 1, "SP", stichtag).Faktor);
         var fortschritt = new List<(int, int, double)>();
@@ -26,8 +27,8 @@ INSERT INTO Provisionsformel (ID, Mandanten, Produkte, Provisionsart, beginn, en
         using (var connection = ConnectionManager.GetConnection())
             Helper.CalcAlleFaktoren((SqlConnection)connection, (n, gesamt, prozent) => fortschritt.Add((n, gesamt, prozent)));
 
-        Assert.Equal((2, 2, 100.0), fortschritt.Last());
-        Assert.Equal(["0.75", "alt"], new[] { "SP", "EAP" }.Select(art => Provisionsformel.Laden(5, 1, art, stichtag).Faktor));
+        Assert.Equal((3, 3, 100.0), fortschritt.Last());
+        Assert.Equal(["0.75", "alt", "0.5"], new[] { "SP", "EAP", "BP" }.Select(art => Provisionsformel.Laden(5, 1, art, stichtag).Faktor));
         var datum = db.Lesen("SELECT FaktorDatum FROM Provisionsformel ORDER BY ID").AsEnumerable().Select(r => (DateTime)r[0]).ToList();
         Assert.InRange(datum[0], vorher, DateTime.Now.AddSeconds(1));
         Assert.Equal(new DateTime(2024, 5, 1), datum[1]);

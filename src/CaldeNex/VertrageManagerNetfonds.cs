@@ -52,7 +52,7 @@ namespace CaldeNex
       FROM Vertraege v 
       INNER JOIN Person p ON p.ID = v.Person 
       INNER JOIN ##Netfonds_ProvImport_Lookup n ON n.DepotNr = v.Policenummer
-      WHERE v.Gesellschaften IN (17227);
+      WHERE v.Gesellschaften IN (17227) AND v.Mandanten IN (SELECT VID FROM #EigeneMandanten);
 
       SELECT DISTINCT v.ID, v.Einheiten, v.Policenummer, v.Antragsnummer, v.Antragsdatum, v.Vermittlerprozente, v.Zahlweise, n.Wkn, n.Vorname, n.Nachname, n.DepotNr, v.Mandanten, n.Beitrag, v.Produkte
       INTO #t2 
@@ -67,7 +67,7 @@ namespace CaldeNex
             UNION 
             SELECT WKN FROM SparteInvestment i WHERE i.Vertraege = v.ID 
           ) 
-      WHERE NOT n.DepotNr IN(SELECT DepotNr FROM #t1);
+      WHERE NOT n.DepotNr IN(SELECT DepotNr FROM #t1) AND v.Mandanten IN (SELECT VID FROM #EigeneMandanten);
 
       SELECT DISTINCT v.ID, v.Einheiten, v.Policenummer, v.Antragsnummer, v.Antragsdatum, v.Vermittlerprozente, v.Zahlweise, n.Wkn, n.Vorname, n.Nachname, n.DepotNr, v.Mandanten, n.Beitrag, v.Produkte
       INTO #t3 
@@ -77,7 +77,7 @@ namespace CaldeNex
           (v.Policenummer = n.DepotNrIFWkn) OR 
           (n.Wkn = p.WKN AND LEN(v.Policenummer) >= LEN(n.DepotNr) AND LEFT(v.Policenummer, LEN(n.DepotNr)) = n.DepotNr) 
       WHERE NOT n.DepotNr IN(SELECT DepotNr FROM #t1) 
-      AND  NOT n.DepotNr IN(SELECT DepotNr FROM #t2);
+      AND  NOT n.DepotNr IN(SELECT DepotNr FROM #t2) AND v.Mandanten IN (SELECT VID FROM #EigeneMandanten);
      
       SELECT DISTINCT a.ID, a.Einheiten, a.DepotNr AS nDepotnummer, a.Wkn AS nWkn, a.Vorname AS nVorname, a.Nachname AS nNachname, 
       a.Policenummer AS PoliceNr, a.Antragsnummer, a.Antragsdatum, ISNULL(a.Vermittlerprozente, 0) AS VermProz, vs.Status, vi.Gruppe AS StatusGruppe,
@@ -125,6 +125,8 @@ namespace CaldeNex
             using (DbConnection cnn = ConnectionManager.GetConnection())
             {
                 cnn.ExecuteNonQuery(qCreateVLookUp);
+                // Each pass takes only contracts of the client's own tenants.
+                cnn.Inject(mids, "#EigeneMandanten");
 
                 // Requires the connection to be a SqlConnection.
                 using (var bc = new SqlBulkCopy(cnn as SqlConnection))

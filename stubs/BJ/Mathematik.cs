@@ -7,7 +7,8 @@ namespace BJ.Mathematik;
 
 public static class Formelparser
 {
-    static readonly Regex Bezeichner = new(@"\b[\p{L}_][\p{L}\p{N}_]*\b");
+    // Variablen: Namen, außer Funktionen (Name vor "(") und den Schlüsselwörtern des Ausdrucks.
+    static readonly Regex Bezeichner = new(@"\b(?!(?i:AND|OR|NOT|LIKE|IN|IS|NULL|TRUE|FALSE)\b)[\p{L}_][\p{L}\p{N}_]*\b(?!\s*\()");
 
     /// <summary>
     /// Faktor Ausgang/Eingang, wenn er nicht von den Variablen der Formeln abhängt (invariant, ohne ','),

@@ -15,12 +15,8 @@ public class SqlCommand : SqliteCommand
 
     public SqlCommand() { }
 
-    public SqlCommand(string commandText, SqlConnection connection) : base(commandText, connection) { }
-
     /// <summary>Kept only to be read back: statements always run in the connection's open transaction.</summary>
     protected override DbTransaction? DbTransaction { get => transaction; set => transaction = value; }
-
-    public new DbDataReader ExecuteReader() => ExecuteDbDataReader(CommandBehavior.Default);
 
     protected override DbDataReader ExecuteDbDataReader(CommandBehavior behavior)
     {

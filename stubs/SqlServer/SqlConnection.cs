@@ -16,8 +16,6 @@ public class SqlConnection : SqliteConnection
     /// connections and other processes see them.</summary>
     private readonly Dictionary<string, FileStream> appLocks = new();
 
-    public SqlConnection() => AddFunctions();
-
     public SqlConnection(string connectionString) : base(connectionString) => AddFunctions();
 
     /// <summary>Without pooling, closing really closes: temp tables and locks go, the file can be deleted.</summary>
@@ -31,8 +29,6 @@ public class SqlConnection : SqliteConnection
     public new SqlCommand CreateCommand() => new() { Connection = this };
 
     protected override DbCommand CreateDbCommand() => CreateCommand();
-
-    public new SqlTransaction BeginTransaction() => BeginTransaction(IsolationLevel.Unspecified);
 
     public new SqlTransaction BeginTransaction(IsolationLevel isolationLevel) =>
         new(this, base.BeginTransaction(isolationLevel));

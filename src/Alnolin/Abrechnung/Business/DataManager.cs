@@ -44,7 +44,7 @@ public class DataManager
     {
         decimal[] ids = vertragsIDs.Distinct().ToArray();
         SelectVidsSql = ids.Length == 0 ? "NULL" : ids.Concatenate(",");
-        Vertraege = Vertrag.Laden(this);
+        Vertraege = Vertrag.Laden(this, ids);
 
         decimal[] mandanten = Vertraege.Values.SelectMany(v => new[] { v.Mandant, v.HoldingMandant })
                                               .Concat(abrechnungsmandanten ?? []).Distinct().ToArray();

@@ -92,16 +92,17 @@ public class Vertrag
     public string Vermittlernummer { get; private set; }
 
     /// <summary>
-    /// Lädt die Verträge der Auswahl des DataManagers, nach ID.
+    /// Lädt die Verträge der Auswahl (vertragsIDs) des DataManagers, nach ID.
     /// </summary>
-    internal static Dictionary<decimal, Vertrag> Laden(DataManager dm)
+    internal static Dictionary<decimal, Vertrag> Laden(DataManager dm, IEnumerable<decimal> vertragsIDs)
     {
         string sql = "SELECT v.ID, v.Mandanten, IsNull(m.Holding, v.Mandanten) As Holding, v.Produkte, v.Gesellschaften, p.Sparte, p.Spartengruppe, " +
                      "v.Mitarbeiter, v.Mitarbeiter2, v.Kunden, v.Antragsdatum, v.Vermittlerprozente, v.DV1trotzAV2, v.Vermittlernummer " +
                      "FROM Vertraege v LEFT JOIN Produkte p ON p.ID = v.Produkte LEFT JOIN Mandanten m ON m.ID = v.Mandanten " +
-                     "WHERE v.ID IN (" + dm.SelectVidsSql + ")";
+                     "WHERE v.ID IN (SELECT VID FROM #VertragsIDs)";
 
         using DbConnection connection = ConnectionManager.GetConnection();
+        connection.Inject(vertragsIDs, "#VertragsIDs");
         return connection.Fill(sql).AsEnumerable().Select(r => new Vertrag
         {
             dm = dm,
