@@ -74,11 +74,13 @@ INSERT INTO Provisionseingang (ID, Vertraege, Art, Team1, Team2, Override, Freig
     public void OhneStufeBleibtFreigabeMitFehlerOffen()
     {
         using var db = Datenbank();
-        db.Ausfuehren("DELETE FROM Mitarbeiterstufe WHERE Mitarbeiter = 20");
+        // Beide Teams laufen über den Vorgesetzten ohne Stufe: zwei Fehler derselben Freigabe.
+        db.Ausfuehren("DELETE FROM Mitarbeiterstufe WHERE Mitarbeiter = 20; UPDATE Vertraege SET Mitarbeiter2 = 10; UPDATE Provisionseingang SET Team2 = 100");
 
         MandantenAbrechnung ergebnis = new Abrechnung(1).Abrechnen();
 
-        Assert.Contains("Keine gültige Mitarbeiterstufe für Bernd Chef gefunden!", Assert.Single(ergebnis.Fehler).Value.Item3);
+        const string meldung = "Keine gültige Mitarbeiterstufe für Bernd Chef gefunden!";
+        Assert.Equal(meldung + Environment.NewLine + meldung, Assert.Single(ergebnis.Fehler).Value.Item3);
         Assert.Empty(db.Lesen("SELECT ID FROM Ausgaenge UNION ALL SELECT ID FROM Provisionseingang WHERE Abrechdatum IS NOT NULL").Rows);
     }
 

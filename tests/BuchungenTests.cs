@@ -24,9 +24,12 @@ public class BuchungenTests
             Assert.Equal(("4100", "1742"), (prov.NettoKonto.Expand(p).Soll, prov.NettoKonto.Expand(p).Haben));
             Assert.Equal((null, null), (prov.StoResKonto.Soll, prov.StoResKonto.Haben));
 
-            HICGEKonto.Store(datei, [new HICGEKonto { Kategorie = HICKategorien.Immobilie, Soll = [V(Stornoreserve, "8{K}")], Haben = [V(Stornoreserve, "9")] }]);
+            HICGEKonto.Store(datei, [new HICGEKonto { Kategorie = HICKategorien.Immobilie, Soll = [V(Stornoreserve, "8{K}"), V(Netto, "7{K}")], Haben = [V(Stornoreserve, "9")] }]);
             HICGEKonto ge = Assert.Single(HICGEKonto.Load(datei));
-            Assert.Equal(("Immobilie ohne USt", "81", "9"), (ge.ToString(), ge.StoResKonto.Expand(new Dictionary<string, string> { ["K"] = "1" }).Soll, ge[Stornoreserve].Vorlage));
+            var k = new Dictionary<string, string> { ["K"] = "1" };
+            Assert.Equal(("Immobilie ohne USt", "81", "9"), (ge.ToString(), ge.StoResKonto.Expand(k).Soll, ge[Stornoreserve].Vorlage));
+            // Eine Seite ohne Vorlage der Art bleibt beim Einsetzen null.
+            Assert.Equal(("71", null), (ge.NextoKonten(k).Soll, ge.NextoKonten(k).Haben));
         }
         finally { File.Delete(datei); }
     }

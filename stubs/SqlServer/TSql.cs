@@ -63,6 +63,9 @@ internal static class TSql
 
     public static string Rewrite(string s)
     {
+        // SQL Server refuses an empty IN list, which SQLite would take.
+        if (Match(s, @"\bIN\s*\(\s*\)").Success)
+            throw new Microsoft.Data.Sqlite.SqliteException("Incorrect syntax near ')'.", 1);
         s = Replace(s, @"\bWITH\s*\(\s*NOLOCK\s*\)", "");
         s = Replace(s, @"\[?\bdbo\]?\.", "");
         s = Replace(s, @"\bISNULL\s*\(", "IFNULL(");

@@ -79,8 +79,8 @@ namespace Alnolin.Abrechnung.Buchungen
 
     public ArxtenKonto(ArtenKonto ak, IDictionary<string, string> p)
     {
-      Soll = ak.Soll.Expand(p);
-      Haben = ak.Haben.Expand(p);
+      Soll = ak.Soll?.Expand(p);
+      Haben = ak.Haben?.Expand(p);
     }
   }
 

@@ -51,7 +51,10 @@ public class MandantenAbrechnung : BaseAbrechnung
 			Dictionary<Freigabe, (Vertrag, Exception, string)> Fehler = new();
 			foreach (VertragsAbrechnung v in Vertraege)
 				foreach ((Exception, string) Fehlermeldung in v.GetFehler())
-					Fehler.Add(v.freigabe, (v.vertrag, Fehlermeldung.Item1, Fehlermeldung.Item2));
+					// Several errors of one release share its entry: the first exception, the messages line by line.
+					Fehler[v.freigabe] = Fehler.TryGetValue(v.freigabe, out var bisher)
+						? (v.vertrag, bisher.Item2, bisher.Item3 + Environment.NewLine + Fehlermeldung.Item2)
+						: (v.vertrag, Fehlermeldung.Item1, Fehlermeldung.Item2);
 
 			return Fehler;
 		}

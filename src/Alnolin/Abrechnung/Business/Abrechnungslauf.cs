@@ -98,10 +98,8 @@ public class Abrechnung : Base
             f.Abrechnungsdatum = abrechnungsdatum;
             f.SetzeVergleichsdatum(v.Antragsdatum, null);
             a = f.StornoID.HasValue ? Storniere(connection, v, f, parent) : Verteile(v, f, parent);
-            List<(Exception? Ausnahme, string Meldung)> fehler = v.GetFehler(f);
-            // The errors are joined into one entry, since the run keeps one error per release.
-            if (fehler.Count > 0)
-                a.AddFehler(fehler[0].Ausnahme, string.Join(Environment.NewLine, fehler.Select(e => e.Meldung)));
+            foreach (var (ausnahme, meldung) in v.GetFehler(f))
+                a.AddFehler(ausnahme, meldung);
         }
         catch (Exception ex)
         {

@@ -282,14 +282,14 @@ namespace Alnolin.Abrechnung.Business
 
         private static void WriteData(SqlConnection connection, DataTable dt)
         {
-            // Temp-Tabelle erstellen – einmalig, Server-Ebene
-            connection.ExecuteNonQuery("IF OBJECT_ID('tempdb..##TempProvisionsformel') IS NOT NULL DROP TABLE ##TempProvisionsformel");
-            connection.ExecuteNonQuery("CREATE TABLE ##TempProvisionsformel (ID DECIMAL, Faktor VARCHAR(MAX))");
+            // Temp-Tabelle erstellen – nur für diese Verbindung
+            connection.ExecuteNonQuery("IF OBJECT_ID('tempdb..#TempProvisionsformel') IS NOT NULL DROP TABLE #TempProvisionsformel");
+            connection.ExecuteNonQuery("CREATE TABLE #TempProvisionsformel (ID DECIMAL, Faktor VARCHAR(MAX))");
 
             // SqlBulkCopy ist hier zulässig, weil es SQL Server native unterstützt
             using (var bulk = new SqlBulkCopy(connection))
             {
-                bulk.DestinationTableName = "##TempProvisionsformel";
+                bulk.DestinationTableName = "#TempProvisionsformel";
                 // Only ID and Faktor are mapped, so the Eingang and Ausgang columns of the
                 // DataTable are not copied.
                 bulk.ColumnMappings.Add("ID", "ID");
@@ -304,7 +304,7 @@ namespace Alnolin.Abrechnung.Business
         SET    Faktor = tmp.Faktor,
                FaktorDatum = GETDATE()
         FROM   Provisionsformel p
-        INNER JOIN ##TempProvisionsformel tmp ON p.ID = tmp.ID";
+        INNER JOIN #TempProvisionsformel tmp ON p.ID = tmp.ID";
 
             connection.ExecuteNonQuery(strStmt);
         }
@@ -330,7 +330,7 @@ namespace Alnolin.Abrechnung.Business
             string strGarantie = Formelparser.QFunction(strEin, strAus);
 
             if (strGarantie != null)
-                if (strGarantie.Contains(','))
+                if (strGarantie.Contains(',') && Debugger.IsAttached)
                     Debugger.Break(); ;
 
             return strGarantie;

@@ -62,11 +62,13 @@ namespace Alnolin.Abrechnung.Business
             var sql = "SELECT k.ID As Stufe, ms.Beginn, ms.Ende, ms.Mitarbeiter, k.Mandanten " +
                       "FROM Mitarbeiterstufe ms " +
                       "inner join Karriereplan k on k.id = ms.Karriereplan " +
-                      "WHERE ('{0}' = '' OR ms.Mitarbeiter IN ({0})) " +
-                      "AND ('{1}' = '' OR k.Mandanten IN ({1}))";
+                      "WHERE ('{0}' = '' OR ms.Mitarbeiter IN ({2})) " +
+                      "AND ('{1}' = '' OR k.Mandanten IN ({3}))";
 
-            // The IDs are inserted directly into the SQL text as a comma-separated list.
-            sql = string.Format(sql, Mitarbeiter.Concatenate(","), Mandanten.Concatenate(","));
+            // The IDs are inserted directly into the SQL text as a comma-separated list. An empty
+            // list means no filter; its IN list reads NULL, since SQL Server refuses an empty one.
+            string mitarbeiterListe = Mitarbeiter.Concatenate(","), mandantenListe = Mandanten.Concatenate(",");
+            sql = string.Format(sql, mitarbeiterListe, mandantenListe, mitarbeiterListe == "" ? "NULL" : mitarbeiterListe, mandantenListe == "" ? "NULL" : mandantenListe);
 
             using (var connection = Alnolin.DBSpecial.Helper.ConnectionManager.GetConnection(null, null, null))
             {

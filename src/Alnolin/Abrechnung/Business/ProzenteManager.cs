@@ -65,15 +65,17 @@ public class ProzenteManager : BaseManager
     {
         Dictionary<decimal, List<Prozente>> result = new();
 
-        // An empty client list makes '{0}' equal '' and loads rates for all clients; otherwise the
-        // IDs are spliced into the IN list. Missing staff member, product or level become -1.
-        var sql = "SELECT Prozent, BPProzent, Stornoreserve, IsNull(Mitarbeiter, -1) As Mitarbeiter, IsNull(Produkt, -1) As Produkt, IsNull(Stufe, -1) As Stufe, GueltigAb, GueltigBis, Mandanten, Sparte, IsNull(Formel, '') As Formel, ProvArt, IsNull(Pauschal, 0) As Pauschal, Spartengruppe FROM Prozente WHERE ('{0}' = '' OR Mandanten IN ({0}))";
+        // An empty client list makes '{0}' equal '' and loads rates for all clients; its IN list
+        // then reads NULL, since SQL Server refuses an empty one. Otherwise the IDs are spliced
+        // into the IN list. Missing staff member, product or level become -1.
+        var sql = "SELECT Prozent, BPProzent, Stornoreserve, IsNull(Mitarbeiter, -1) As Mitarbeiter, IsNull(Produkt, -1) As Produkt, IsNull(Stufe, -1) As Stufe, GueltigAb, GueltigBis, Mandanten, Sparte, IsNull(Formel, '') As Formel, ProvArt, IsNull(Pauschal, 0) As Pauschal, Spartengruppe FROM Prozente WHERE ('{0}' = '' OR Mandanten IN ({1}))";
 
         DataTable data;
 
         using (var conn = ConnectionManager.GetConnection())
         {
-            data = conn.Fill(string.Format(sql, Mandanten.Concatenate(",")));
+            string mandantenListe = Mandanten.Concatenate(",");
+            data = conn.Fill(string.Format(sql, mandantenListe, mandantenListe == "" ? "NULL" : mandantenListe));
         }
 
         foreach (DataRow row in data.Rows)
