@@ -72,15 +72,17 @@ VALUES (2000, 'Antrag', '2020-01-01', '2099-12-31'), (2001, 'Vertrag', '2020-01-
     public void NetfondsErkenntDepotDirektUeberNameUndUeberPraefixUndTeiltEapLap()
     {
         Fonds(("Netfonds", "Abschlussprovision", "EAP/LAP"), ("Netfonds", "Bestandsprovision", "BP"));
-        // Verträge des fremden Mandanten 2: Depot 5555 und eine Police 4713, die den eigenen Vertrag 2002 nicht verdrängen darf.
+        // Verträge des fremden Mandanten 2: Depot 5555 und eine Police 4713, die den eigenen Vertrag 2002 nicht verdrängen darf;
+        // dazu der eigene 2005, dessen Police Depot 4720 und WKN zusammensetzt.
         db.Ausfuehren(@"
-INSERT INTO Vertraege (ID, Policenummer, Person, Kunden, Gesellschaften, Mandanten, Mitarbeiter, Produkte) VALUES (2003, '5555', 101, 201, 17227, 2, 10, 2), (2004, '4713', 103, 203, 17227, 2, 10, 3);
-INSERT INTO Vertragsstatus (Vertraege, Status, Datum, Gueltigbis) VALUES (2003, 'Vertrag', '2020-01-01', '2099-12-31'), (2004, 'Vertrag', '2020-01-01', '2099-12-31');");
+INSERT INTO Vertraege (ID, Policenummer, Person, Kunden, Gesellschaften, Mandanten, Mitarbeiter, Produkte) VALUES (2003, '5555', 101, 201, 17227, 2, 10, 2), (2004, '4713', 103, 203, 17227, 2, 10, 3), (2005, '4720847450', 103, 203, 99, 1, 10, 4);
+INSERT INTO Vertragsstatus (Vertraege, Status, Datum, Gueltigbis) VALUES (2003, 'Vertrag', '2020-01-01', '2099-12-31'), (2004, 'Vertrag', '2020-01-01', '2099-12-31'), (2005, 'Vertrag', '2020-01-01', '2099-12-31');");
         File.WriteAllText(datei, """
             Vermittler;Depotnummer;Kunde Nachname;Kunde Vorname;WKN;ISIN;Fondsname;Bewertungsbasis;Transaktionsdatum;Provisionsart;Provision(Netto) (Euro);Eigen/Overhead
             V1;4711;Muster;Max;847450;DE0008474503;Fonds A;1.000,00;15.03.2024;Abschlussprovision;12,50;Eigen
             V1;K77;Klein;Anna;A0M430;LU0323578657;Fonds B;200,00;15.03.2024;Abschlussprovision;4,00;Eigen
             V1;4713;Grosse;Otto;A0M430;LU0323578657;Fonds B;300,00;15.03.2024;Bestandsprovision;1,50;Eigen
+            V1;4720;Weber;Udo;847450;DE0008474503;Fonds A;100,00;15.03.2024;Bestandsprovision;2,00;Eigen
             V1;9999;Niemand;Nina;847450;DE0008474503;Fonds A;500,00;15.03.2024;Abschlussprovision;5,00;Eigen
             V1;5555;Schmidt;Eva;847450;DE0008474503;Fonds A;600,00;15.03.2024;Abschlussprovision;6,00;Eigen
             """, Encoding.Latin1);
@@ -88,7 +90,7 @@ INSERT INTO Vertragsstatus (Vertraege, Status, Datum, Gueltigbis) VALUES (2003, 
         var nf = new Netfonds(datei);
         var gruppen = nf.Importieren(1, VertragsstatusVerhalten.AntragVertrag);
 
-        Assert.Equal([(2000m, "EAP", 12.5m), (2001m, "LAP", 4m), (2002m, "BP", 1.5m)], gruppen.Select(g => (g.Vertrag.ID, g.Provisionsart, g.Netto)));
+        Assert.Equal([(2000m, "EAP", 12.5m), (2001m, "LAP", 4m), (2002m, "BP", 1.5m), (2005m, "BP", 2m)], gruppen.Select(g => (g.Vertrag.ID, g.Provisionsart, g.Netto)));
         Assert.Equal("4713-01", gruppen[2].Vertrag.Policenummer);
         Assert.Equal(["Meldung;Name;Vorname;Provisionsart;Betrag;WKN;Fondsname;Beitrag",
             "Kein Vertrag zur Police 9999 gefunden;Niemand;Nina;Abschlussprovision;5,00;847450;Fonds A;500.00",

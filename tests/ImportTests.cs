@@ -80,6 +80,28 @@ INSERT INTO Vertragsstatus (Vertraege, Status, Datum, Gueltigbis) VALUES (1000, 
         Assert.Equal(("CD-456", "Schmidt", "Eva", "Dr. Bernd Berater", "monatlich", "Vertrag"), (v.Policenummer, v.VN_Name, v.VN_Vorname, v.KB1Name, v.ZahlweiseLang, v.StatusGruppe));
         Assert.Equal((80m, 4m, 2000m, 0.5, true), (v.Beitrag, v.Einheiten, v.Wertungssumme, v.Erkennung, v.KB1_IsRegionalbestand));
         Assert.Equal(new DateTime(2023, 7, 3), v.Antragsdatum);
+        Assert.Null(v.AV2);
+        Assert.Empty(CaldeNex.Vertrag.TransferVertrag([], 0.5));
+    }
+
+    [Fact]
+    public void ErkennenSuchtNurImZuletztGeladenenBestand()
+    {
+        Bestand(db);
+        db.Ausfuehren(@"
+INSERT INTO Mandanten (ID) VALUES (2);
+INSERT INTO Vertraege (ID, Policenummer, Person, Mandanten, Mitarbeiter, Produkte) VALUES (1002, 'AB-123', 100, 2, 10, 1);
+INSERT INTO Vertragsstatus (Vertraege, Status, Datum, Gueltigbis) VALUES (1002, 'Vertrag', '2020-01-01', '2099-12-31');");
+        var manager = new VertraegeManager();
+        var v = new CaldeNex.Vertrag { Policenummer = "AB-123" };
+
+        manager.Erkennen(v, VertraegeManager.VertragsstatusVerhalten.Vertrag);
+        Assert.Equal(0, v.Erkennung);
+
+        manager.LoadVertraege(1, null);
+        manager.LoadVertraege(2, null);
+        manager.Erkennen(v, VertraegeManager.VertragsstatusVerhalten.Vertrag);
+        Assert.Equal((1.0, 1002m), (v.Erkennung, v.ID));
     }
 
     public void Dispose()

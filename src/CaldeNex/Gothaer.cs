@@ -49,8 +49,9 @@ namespace CaldeNex
             for (int i = 0; i < dt.Rows.Count; i++)
             {
                 // The agency number is taken out of the policy number wherever it appears, so the
-                // same contract matches across agencies; an empty GESCH-AGT makes Replace throw.
-                dt.Rows[i]["PoliceNr"] = dt.Rows[i]["PoliceNr"].ToString().Replace(dt.Rows[i]["GESCH-AGT"].ToString(), "");
+                // same contract matches across agencies; without one the policy number stays as it is.
+                if (dt.Rows[i]["GESCH-AGT"].ToString() != "")
+                    dt.Rows[i]["PoliceNr"] = dt.Rows[i]["PoliceNr"].ToString().Replace(dt.Rows[i]["GESCH-AGT"].ToString(), "");
             }
         }
 

@@ -65,7 +65,7 @@ namespace CaldeNex
                     if (firstDashIndex != -1) // Make sure there's at least one dash in the string
                     {
                         // Check the next character after the first dash
-                        if (pno.Substring(firstDashIndex + 1, 1) == "0")
+                        if (pno.Substring(firstDashIndex + 1).StartsWith('0'))
                         {
                             pno = pno.Remove(firstDashIndex + 1, 1); // Remove it
                         }

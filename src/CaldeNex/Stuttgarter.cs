@@ -58,15 +58,15 @@ namespace CaldeNex
                 // character is cut off before parsing and only a "-" there makes the amount
                 // negative, e.g. "0001250-" becomes -1250.
                 string netto = dr["Netto"].ToString().TrimStart('0');
-                // An empty or all-zero field leaves nothing after TrimStart, so Substring gets a
-                // negative length and throws; a lone sign character gives an empty string and
-                // Convert.ToDecimal throws.
-                dr["Netto"] = Convert.ToDecimal(netto.Substring(0, netto.Length - 1)) * (netto.Right(1) == "-" ? -1 : 1);
+                // An empty field leaves nothing after TrimStart, so Substring gets a negative length
+                // and throws; a zero amount leaves the lone sign character, and the "0" put in
+                // front of the empty digits reads as 0.
+                dr["Netto"] = Convert.ToDecimal("0" + netto.Substring(0, netto.Length - 1)) * (netto.Right(1) == "-" ? -1 : 1);
 
                 // Wertungssumme uses the same trailing-sign layout as Netto and is parsed the same
                 // way.
                 string wertungssumme = dr["Wertungssumme"].ToString().TrimStart('0');
-                dr["Wertungssumme"] = Convert.ToDecimal(wertungssumme.Substring(0, wertungssumme.Length - 1)) * (wertungssumme.Right(1) == "-" ? -1 : 1);
+                dr["Wertungssumme"] = Convert.ToDecimal("0" + wertungssumme.Substring(0, wertungssumme.Length - 1)) * (wertungssumme.Right(1) == "-" ? -1 : 1);
 
                 dr["Faelligkeit"] = this.GetDatum(dr["Faelligkeit"].ToString());
                 dr["Beginn"] = this.GetDatum(dr["Beginn"].ToString());

@@ -113,7 +113,8 @@ namespace CaldeNex
             //Normalisierungen durchführen
             normalisierungen?.ForEach(n => n.Invoke(dt));
 
-            // Add Vertrag
+            // Add Vertrag; a new load replaces the lookup of the previous one.
+            VertraegeLookup.Clear();
             foreach (DataRow row in dt.Rows) {
                 // The lookup is built only after all normalisations, so it holds the final policy
                 // numbers and statuses.
@@ -156,7 +157,7 @@ namespace CaldeNex
 
             // If nothing has been loaded yet, or the load returned no rows, Erkennung stays 0 and
             // no exception is thrown.
-            if (dt.Rows.Count > 0 && VertraegeLookup.Count > 0) {
+            if (dt?.Rows.Count > 0 && VertraegeLookup.Count > 0) {
                 var vertragsVorVermmlung = VertraegeLookup
                     .Where(vl => vl.PolicenNr == strPolicenummer && (StatusFilter == null || StatusFilterNotIn != StatusFilter.Contains(vl.StatusBez)))
                     .FirstOrDefault();

@@ -109,7 +109,7 @@ public class Vertrag
 
         if (row.ContainsColumns("AV2"))
         {
-            AV2 = row.Get<decimal>("AV2");
+            AV2 = row.Get<decimal?>("AV2", null);
         }
 
         if (row.ContainsColumns("AV2Name"))
@@ -221,7 +221,7 @@ public class Vertrag
     public static List<Vertrag> GetVertraege(string VIDs, double? Distanz = null)
     {
         // Keeps only digits, commas, dots, minus signs and whitespace, because the list is pasted
-        // straight into the SQL IN clause.
+        // straight into the SQL IN clause. An empty list reads NULL there, which finds nothing.
         VIDs = new string((VIDs ?? string.Empty).Where(ch => char.IsDigit(ch) || ch == ',' || ch == '.' || ch == '-' || char.IsWhiteSpace(ch)).ToArray());
 
         List<Vertrag> lv = new List<Vertrag>();
@@ -251,7 +251,7 @@ public class Vertrag
         LEFT JOIN Mitarbeiter AS av2 ON av2.ID = v.Mitarbeiter2
         JOIN Mitarbeiter AS kb1 ON kb1.ID = k.Mitarbeiter
         JOIN Zahlweisen AS z ON z.Kurz = v.Zahlweise
-        WHERE v.ID IN (" + VIDs + ")";
+        WHERE v.ID IN (" + (VIDs.Trim() == "" ? "NULL" : VIDs) + ")";
 
         using (DbConnection cnn = ConnectionManager.GetConnection())
         {

@@ -51,7 +51,7 @@ namespace CaldeNex
             }
 
             //Create temptable
-            var create = @"IF OBJECT_ID('tempdb..##ProvImport_Lookup', 'U') IS NOT NULL DROP TABLE ##ProvImport_Lookup; CREATE TABLE ##ProvImport_Lookup ( 	ID int PRIMARY KEY IDENTITY(1,1), 	DepotNr varchar({0}), 	Isin varchar({1}), 	Wkn varchar({2})); CREATE INDEX idx1 ON ##ProvImport_Lookup(DepotNr); CREATE INDEX idx2 ON ##ProvImport_Lookup(Isin); CREATE INDEX idx3 ON ##ProvImport_Lookup(Wkn); ";
+            var create = @"IF OBJECT_ID('tempdb..#ProvImport_Lookup', 'U') IS NOT NULL DROP TABLE #ProvImport_Lookup; CREATE TABLE #ProvImport_Lookup ( 	ID int PRIMARY KEY IDENTITY(1,1), 	DepotNr varchar({0}), 	Isin varchar({1}), 	Wkn varchar({2})); CREATE INDEX idx1 ON #ProvImport_Lookup(DepotNr); CREATE INDEX idx2 ON #ProvImport_Lookup(Isin); CREATE INDEX idx3 ON #ProvImport_Lookup(Wkn); ";
 
             // For example, depot numbers of up to 10 characters and ISINs of 12 give varchar(10)
             // and varchar(12). A column with no string values makes this indexer throw
@@ -66,7 +66,7 @@ namespace CaldeNex
                 bc.ColumnMappings.Add(Input.Columns.IndexOf("PoliceNr"), 1);
                 bc.ColumnMappings.Add(Input.Columns.IndexOf("ISIN"), 2);
                 bc.ColumnMappings.Add(Input.Columns.IndexOf("WKN"), 3);
-                bc.DestinationTableName = "##ProvImport_Lookup";
+                bc.DestinationTableName = "#ProvImport_Lookup";
                 bc.WriteToServer(Input);
             }
         }
@@ -94,7 +94,7 @@ namespace CaldeNex
         JOIN Vertragsstatus AS vs ON vs.Vertraege = v.ID
           AND GETDATE() BETWEEN vs.Datum AND vs.Gueltigbis
         JOIN Vertragsstati AS vi ON vi.Art = vs.Status
-        JOIN ##ProvImport_Lookup AS sProv ON sProv.DepotNr = v.Policenummer 
+        JOIN #ProvImport_Lookup AS sProv ON sProv.DepotNr = v.Policenummer 
         JOIN Produkte AS p ON p.ID = v.Produkte
           AND (p.WKN = sProv.Wkn OR p.ISIN = sProv.Isin)
         JOIN Mitarbeiter AS av1 ON av1.ID = v.Mitarbeiter

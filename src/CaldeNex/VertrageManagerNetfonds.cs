@@ -51,13 +51,13 @@ namespace CaldeNex
       INTO #t1 
       FROM Vertraege v 
       INNER JOIN Person p ON p.ID = v.Person 
-      INNER JOIN ##Netfonds_ProvImport_Lookup n ON n.DepotNr = v.Policenummer
+      INNER JOIN #Netfonds_ProvImport_Lookup n ON n.DepotNr = v.Policenummer
       WHERE v.Gesellschaften IN (17227) AND v.Mandanten IN (SELECT VID FROM #EigeneMandanten);
 
       SELECT DISTINCT v.ID, v.Einheiten, v.Policenummer, v.Antragsnummer, v.Antragsdatum, v.Vermittlerprozente, v.Zahlweise, n.Wkn, n.Vorname, n.Nachname, n.DepotNr, v.Mandanten, n.Beitrag, v.Produkte
       INTO #t2 
       FROM Vertraege v INNER JOIN Person p ON p.ID = v.Person 
-        INNER JOIN ##Netfonds_ProvImport_Lookup n ON n.Nachname = p.NAME 
+        INNER JOIN #Netfonds_ProvImport_Lookup n ON n.Nachname = p.NAME 
           AND (
             (p.Vorname = n.Vorname) OR
             (p.Vorname LIKE '%' + n.Vorname + '%')
@@ -72,7 +72,7 @@ namespace CaldeNex
       SELECT DISTINCT v.ID, v.Einheiten, v.Policenummer, v.Antragsnummer, v.Antragsdatum, v.Vermittlerprozente, v.Zahlweise, n.Wkn, n.Vorname, n.Nachname, n.DepotNr, v.Mandanten, n.Beitrag, v.Produkte
       INTO #t3 
       FROM Vertraege v INNER JOIN Produkte p ON p.ID = v.Produkte 
-        INNER JOIN ##Netfonds_ProvImport_Lookup n ON 
+        INNER JOIN #Netfonds_ProvImport_Lookup n ON 
           (v.Policenummer = n.DepotNrWkn) OR 
           (v.Policenummer = n.DepotNrIFWkn) OR 
           (n.Wkn = p.WKN AND LEN(v.Policenummer) >= LEN(n.DepotNr) AND LEFT(v.Policenummer, LEN(n.DepotNr)) = n.DepotNr) 
@@ -105,16 +105,17 @@ namespace CaldeNex
       DROP TABLE #t1, #t2, #t3;";
 
 
-      // The lookup table is global (##), so other sessions can see it. Any leftover copy is
-      // dropped before it is recreated. Column widths are filled in by string.Format below.
-      string qCreateVLookUp = "IF OBJECT_ID('tempdb..##Netfonds_ProvImport_Lookup', 'U') IS NOT NULL DROP TABLE ##Netfonds_ProvImport_Lookup; CREATE TABLE ##Netfonds_ProvImport_Lookup ( \tID int PRIMARY KEY IDENTITY(1,1), \tDepotNr varchar({0}), \tWkn varchar({1}), \tVorname varchar({2}), \tNachname varchar({3}),  DepotNrWkn varchar({4}),  DepotNrIFWkn varchar({5}),  Beitrag varchar(100)); CREATE INDEX idx1 ON ##Netfonds_ProvImport_Lookup(DepotNr); CREATE INDEX idx2 ON ##Netfonds_ProvImport_Lookup(Wkn); CREATE INDEX idx3 ON ##Netfonds_ProvImport_Lookup(DepotNrWkn); CREATE INDEX idx4 ON ##Netfonds_ProvImport_Lookup(DepotNrIFWkn); CREATE INDEX idx5 ON ##Netfonds_ProvImport_Lookup(Beitrag);";
+      // The lookup table is local (#) to this connection, so imports in other sessions keep their
+      // own. Any leftover copy is dropped before it is recreated. Column widths are filled in by
+      // string.Format below.
+      string qCreateVLookUp = "IF OBJECT_ID('tempdb..#Netfonds_ProvImport_Lookup', 'U') IS NOT NULL DROP TABLE #Netfonds_ProvImport_Lookup; CREATE TABLE #Netfonds_ProvImport_Lookup ( \tID int PRIMARY KEY IDENTITY(1,1), \tDepotNr varchar({0}), \tWkn varchar({1}), \tVorname varchar({2}), \tNachname varchar({3}),  DepotNrWkn varchar({4}),  DepotNrIFWkn varchar({5}),  Beitrag varchar(100)); CREATE INDEX idx1 ON #Netfonds_ProvImport_Lookup(DepotNr); CREATE INDEX idx2 ON #Netfonds_ProvImport_Lookup(Wkn); CREATE INDEX idx3 ON #Netfonds_ProvImport_Lookup(DepotNrWkn); CREATE INDEX idx4 ON #Netfonds_ProvImport_Lookup(DepotNrIFWkn); CREATE INDEX idx5 ON #Netfonds_ProvImport_Lookup(Beitrag);";
       // Takes the longest string in each of the input columns 0 to 3. Max throws if a column holds
       // no string values at all, for example on empty input.
       List<int> maxwidth = Enumerable.Range(0, 4).Select(col => Input.AsEnumerable().Select(row => row[col]).OfType<string>().Max(val => val.Length)).ToList();
-      // These composite widths are the sums of the widths of columns 0 and 1. For example, widths
+      // These composite widths are the sums of the widths of columns 0 and 3. For example, widths
       // 10 and 6 give 16 for DepotNrWkn and 18 (16 + 2) for DepotNrIFWkn.
-      maxwidth.Add(maxwidth[0] + maxwidth[1]);
-      maxwidth.Add(maxwidth[0] + maxwidth[1] + 2);
+      maxwidth.Add(maxwidth[0] + maxwidth[3]);
+      maxwidth.Add(maxwidth[0] + maxwidth[3] + 2);
       // Argument order follows the bulk-copy mapping below. Column 0 is DepotNr, 3 is Wkn, 2 is
       // Vorname and 1 is Nachname.
       qCreateVLookUp = string.Format(qCreateVLookUp, maxwidth[0], maxwidth[3], maxwidth[2], maxwidth[1], maxwidth[4], maxwidth[5]);
@@ -133,7 +134,7 @@ namespace CaldeNex
                 {
 
                     // Destination ordinal 0 is the identity column and is left for the server to
-                    // fill. DepotNrWkn and DepotNrIFWkn are not filled by this copy.
+                    // fill. DepotNrWkn and DepotNrIFWkn are not filled by this copy but below.
                     bc.ColumnMappings.Add(0, 1);
                     bc.ColumnMappings.Add(3, 2);
                     bc.ColumnMappings.Add(2, 3);
@@ -142,10 +143,12 @@ namespace CaldeNex
                     bc.ColumnMappings.Add(6, 7);
 
 
-                    bc.DestinationTableName = "##Netfonds_ProvImport_Lookup";
+                    bc.DestinationTableName = "#Netfonds_ProvImport_Lookup";
                     //Daten übertragen
                     bc.WriteToServer(Input);
                 }
+                // The composite policy numbers that #t3 compares: depot number and WKN, with "IF" between.
+                cnn.ExecuteNonQuery("UPDATE #Netfonds_ProvImport_Lookup SET DepotNrWkn = CONCAT(DepotNr, Wkn), DepotNrIFWkn = CONCAT(DepotNr, 'IF', Wkn)");
 
                 dt = cnn.Fill(qLoadVB);
             }

@@ -48,8 +48,7 @@ namespace CaldeNex
                 // Leading zeros are stripped so "000123" and "123" group and match as the same
                 // policy.
                 r["PoliceNr"] = r["PoliceNr"].ToString().TrimStart('0');
-                // Rows whose name has no parentheses end up with an empty name, not the original
-                // text.
+                // Rows whose name has no parentheses keep it as it is.
                 r["VN_Name"] = TransferPersonFormat(r["VN_Name"].ToString());
                 r["VP_Name"] = TransferPersonFormat(r["VP_Name"].ToString());
             }
@@ -108,15 +107,15 @@ namespace CaldeNex
 
         /// <summary>
         /// Moves the part inside the parentheses to the front, e.g. "Muster (Anna)" becomes "Anna
-        /// Muster " with the trailing space kept. The substring assumes the closing parenthesis is
-        /// the last character; anything after it is cut off instead.
+        /// Muster " with the trailing space kept. Anything after the closing parenthesis is cut off;
+        /// a name without parentheses stays as it is.
         /// </summary>
         string TransferPersonFormat(string name)
         {
             // Gegekrt wegen Personalausweis kommt in der Versicherungssoftware        
-            string schreibweise = "";
+            string schreibweise = name;
             if (name.Contains("(") && name.Contains(')'))
-                schreibweise = name.Substring(name.IndexOf('(') + 1, name.Length - name.IndexOf('(') - 2) + " " + name.Substring(0, name.IndexOf('('));
+                schreibweise = name.Substring(name.IndexOf('(') + 1, name.IndexOf(')') - name.IndexOf('(') - 1) + " " + name.Substring(0, name.IndexOf('('));
             return schreibweise;
         }
 
