@@ -22,7 +22,7 @@ public class AdamRiese : ProvImporto
 	{
 		// No commission type is mapped, so the key is only policy number and due date. All types
 		// for one policy and date are summed together.
-		var xx = dtImport.AsEnumerable().GroupBy(r => new { PoliceNr = r["PoliceNr"], Faelligkeit = r["Faelligkeit"] })
+		return dtImport.AsEnumerable().GroupBy(r => new { PoliceNr = r["PoliceNr"], Faelligkeit = r["Faelligkeit"] })
 				.Select(g =>
 					new MyGroupedData()
 					{
@@ -30,6 +30,5 @@ public class AdamRiese : ProvImporto
 						Netto = g.Sum(z => z.Get<decimal>("Netto"))
 					}
 				);
-		return xx;
 	}
 }

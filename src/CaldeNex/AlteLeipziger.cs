@@ -38,8 +38,7 @@ public class AlteLeipziger : ProvImporto
     {
         // Groups by policy, explanation text, change date and valuation sum, so an entry only adds
         // to another when all four match.
-        var ret = dtImport.AsEnumerable().GroupBy(r => new { PoliceNr = r["PoliceNr"], PROVART = r["PROVART"], Faelligkeit= r["Faelligkeit"], Wertungssumme = r["Wertungssumme"] })
+        return dtImport.AsEnumerable().GroupBy(r => new { PoliceNr = r["PoliceNr"], PROVART = r["PROVART"], Faelligkeit= r["Faelligkeit"], Wertungssumme = r["Wertungssumme"] })
             .Select(g => new MyGroupedData() { Rows = g.ToList(), Netto = g.Sum(z => z.Get<decimal>("Netto")) });
-        return ret;
     }
 }

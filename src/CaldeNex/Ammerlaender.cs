@@ -19,8 +19,7 @@ public class Ammerlaender : ProvImporto
     {
         // Totals per policy and due date, so several bookings for the same period become one
         // entry.
-        var ret = dtImport.AsEnumerable().GroupBy(r => new { PoliceNr = r["PoliceNr"], Faelligkeit = r["Faelligkeit"] })
+        return dtImport.AsEnumerable().GroupBy(r => new { PoliceNr = r["PoliceNr"], Faelligkeit = r["Faelligkeit"] })
             .Select(g => new MyGroupedData() { Rows = g.ToList(), Netto = g.Sum(z => z.Get<decimal>("Netto")) });
-        return ret;
     }
 }

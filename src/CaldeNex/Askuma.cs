@@ -38,7 +38,7 @@ namespace CaldeNex
 
 		protected override IEnumerable<MyGroupedData> GetGroupedData()
 		{
-			var xx = dtImport.AsEnumerable().GroupBy(r => new { PoliceNr = r["PoliceNr"], PROVART = r["PROVART"], Faelligkeit = r["Faelligkeit"] })
+			return dtImport.AsEnumerable().GroupBy(r => new { PoliceNr = r["PoliceNr"], PROVART = r["PROVART"], Faelligkeit = r["Faelligkeit"] })
 					.Select(g =>
 						new MyGroupedData()
 						{
@@ -46,7 +46,6 @@ namespace CaldeNex
 							Netto = g.Sum(z => z.Get<decimal>("Netto"))
 						}
 					);
-			return xx;
 		}
 	}
 }

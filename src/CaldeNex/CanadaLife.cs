@@ -75,7 +75,7 @@ namespace CaldeNex
             DateTime dat = new DateTime(1900, 1, 1);
             if (strDatum.Length >= 7)
             {
-                string Day = strDatum.ToString().Replace(strDatum.Right(6), "");
+                string Day = strDatum.Replace(strDatum.Right(6), "");
 
                 dat = new DateTime(Convert.ToInt16(StringEx.Right(strDatum, 4)), Convert.ToInt16(StringEx.Right(strDatum, 6).Substring(0, 2)), Convert.ToInt16(Day));
             }

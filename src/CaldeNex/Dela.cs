@@ -42,7 +42,7 @@ public class Dela : ProvImporto
 	protected override IEnumerable<MyGroupedData> GetGroupedData()
 	{
 		// Policy number and due date only. "Art" is mapped but does not split groups.
-		var xx = dtImport.AsEnumerable().GroupBy(r => new { PoliceNr = r["PoliceNr"], Faelligkeit = r["Faelligkeit"] })
+		return dtImport.AsEnumerable().GroupBy(r => new { PoliceNr = r["PoliceNr"], Faelligkeit = r["Faelligkeit"] })
 				.Select(g =>
 					new MyGroupedData()
 					{
@@ -50,7 +50,6 @@ public class Dela : ProvImporto
 						Netto = g.Sum(z => z.Get<decimal>("Netto"))
 					}
 				);
-		return xx;
 	}
 
 }

@@ -24,7 +24,7 @@ public class Domcura : ProvImporto
 	{
 		// No commission type column is mapped here, so every row of a policy with the same due
 		// date falls into one group.
-		var xx = dtImport.AsEnumerable().GroupBy(r => new { PoliceNr = r["PoliceNr"], Faelligkeit = r["Faelligkeit"] })
+		return dtImport.AsEnumerable().GroupBy(r => new { PoliceNr = r["PoliceNr"], Faelligkeit = r["Faelligkeit"] })
 				.Select(g =>
 					new MyGroupedData()
 					{
@@ -32,6 +32,5 @@ public class Domcura : ProvImporto
 						Netto = g.Sum(z => z.Get<decimal>("Netto"))
 					}
 				);
-		return xx;
 	}
 }

@@ -41,14 +41,14 @@ namespace CaldeNex
                     // "1612345" gives "1234".
                     if (pol.StartsWith("10") || pol.StartsWith("16"))
                     {
-                        pol = pol.ToString().Remove(0, 2);
+                        pol = pol.Remove(0, 2);
                     }
 
                     // Check if the string length is greater than 1 to avoid exceptions
                     if (pol.Length > 1)
                     {
                         // Remove the last character by removing 1 character at the position (Length - 1)
-                        pol = pol.ToString().Remove(pol.Length - 1, 1);
+                        pol = pol.Remove(pol.Length - 1, 1);
                     }
 
                     dt.Rows[i]["PoliceNr"] = pol;

@@ -35,7 +35,7 @@ public class HamburgerFeuerkasse : ProvImporto
 	protected override IEnumerable<MyGroupedData> GetGroupedData()
 	{
 		// "Art" is mapped but not part of the key, so all types on one date are summed.
-		var xx = dtImport.AsEnumerable().GroupBy(r => new { PoliceNr = r["PoliceNr"], Faelligkeit = r["Faelligkeit"] })
+		return dtImport.AsEnumerable().GroupBy(r => new { PoliceNr = r["PoliceNr"], Faelligkeit = r["Faelligkeit"] })
 				.Select(g =>
 					new MyGroupedData()
 					{
@@ -43,7 +43,6 @@ public class HamburgerFeuerkasse : ProvImporto
 						Netto = g.Sum(z => z.Get<decimal>("Netto"))
 					}
 				);
-		return xx;
 	}
 
 }

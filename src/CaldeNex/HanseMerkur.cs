@@ -32,7 +32,7 @@ public class HanseMerkur : ProvImporto
 	protected override IEnumerable<MyGroupedData> GetGroupedData()
 	{
 		// Prov_Art is mapped but left out of the key, so different types on one date are summed.
-		var xx = dtImport.AsEnumerable().GroupBy(r => new { PoliceNr = r["PoliceNr"], Faelligkeit = r["Faelligkeit"] })
+		return dtImport.AsEnumerable().GroupBy(r => new { PoliceNr = r["PoliceNr"], Faelligkeit = r["Faelligkeit"] })
 				.Select(g =>
 					new MyGroupedData()
 					{
@@ -40,6 +40,5 @@ public class HanseMerkur : ProvImporto
 						Netto = g.Sum(z => z.Get<decimal>("Netto"))
 					}
 				);
-		return xx;
 	}
 }

@@ -69,9 +69,9 @@ namespace CaldeNex
             var groupedData = dtImport.AsEnumerable()
            .GroupBy(r => new//Nach VS-Schein-Nr, Verguetungsgrundlage, Abrechnungszeitraum
            {
-               col9 = r["PoliceNr"],
-               col13 = r["PROVART"],
-               col4 = r["Faelligkeit"],
+               PoliceNr = r["PoliceNr"],
+               PROVART = r["PROVART"],
+               Faelligkeit = r["Faelligkeit"],
            })
            .Select(g => new MyGroupedData()
            {

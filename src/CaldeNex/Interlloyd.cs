@@ -31,7 +31,7 @@ public class Interlloyd : ProvImporto
 	{
 		// No commission type is mapped, so the key is policy number and due date only. Amounts for
 		// one policy and date are added up.
-		var xx = dtImport.AsEnumerable().GroupBy(r => new { PoliceNr = r["PoliceNr"], Faelligkeit = r["Faelligkeit"] })
+		return dtImport.AsEnumerable().GroupBy(r => new { PoliceNr = r["PoliceNr"], Faelligkeit = r["Faelligkeit"] })
 				.Select(g =>
 					new MyGroupedData()
 					{
@@ -39,6 +39,5 @@ public class Interlloyd : ProvImporto
 						Netto = g.Sum(z => z.Get<decimal>("Netto"))
 					}
 				);
-		return xx;
 	}
 }

@@ -31,7 +31,7 @@ public class Itzehoer : ProvImporto
 	protected override IEnumerable<MyGroupedData> GetGroupedData()
 	{
 		// Policy number and due date form the key, and Netto sums the commission amounts.
-		var xx = dtImport.AsEnumerable().GroupBy(r => new { PoliceNr = r["PoliceNr"], Faelligkeit = r["Faelligkeit"] })
+		return dtImport.AsEnumerable().GroupBy(r => new { PoliceNr = r["PoliceNr"], Faelligkeit = r["Faelligkeit"] })
 				.Select(g =>
 					new MyGroupedData()
 					{
@@ -39,6 +39,5 @@ public class Itzehoer : ProvImporto
 						Netto = g.Sum(z => z.Get<decimal>("Netto"))
 					}
 				);
-		return xx;
 	}
 }

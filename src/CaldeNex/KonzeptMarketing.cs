@@ -43,9 +43,8 @@ public class KonzeptMarketing : ProvImporto
     {
         // One group per policy and settlement type, so different commission types on the same
         // policy are totalled separately.
-        var ret = dtImport.AsEnumerable().GroupBy(r => new { PoliceNr = r["PoliceNr"], PROVART = r["PROVART"] })
+        return dtImport.AsEnumerable().GroupBy(r => new { PoliceNr = r["PoliceNr"], PROVART = r["PROVART"] })
             .Select(g => new MyGroupedData() { Rows = g.ToList(), Netto = g.Sum(z => z.Get<decimal>("Netto")) });
-        return ret;
     }
     public override string GetFehlerHeader()
     {

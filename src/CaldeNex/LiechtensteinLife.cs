@@ -39,8 +39,7 @@ public class LiechtensteinLife : ProvImporto
     {
         // Groups by policy plus policyholder and insured person names, so one policy number with
         // different persons yields separate totals.
-        var ret = dtImport.AsEnumerable().GroupBy(r => new { PoliceNr = r["PoliceNr"], VN = r["VN_Name"], VP = r["VP_Name"] })
+        return dtImport.AsEnumerable().GroupBy(r => new { PoliceNr = r["PoliceNr"], VN = r["VN_Name"], VP = r["VP_Name"] })
             .Select(g => new MyGroupedData() { Rows = g.ToList(), Netto = g.Sum(z => z.Get<decimal>("Netto")) });
-        return ret;
     }
 }

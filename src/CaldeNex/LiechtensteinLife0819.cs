@@ -24,9 +24,8 @@ public class LiechtensteinLife0819 : ProvImporto
     {
         // Unlike the older layout, this one has no insured person column, so entries are totalled
         // per policy number only.
-        var ret = dtImport.AsEnumerable().GroupBy(r => new { PoliceNr = r["PoliceNr"] })
+        return dtImport.AsEnumerable().GroupBy(r => new { PoliceNr = r["PoliceNr"] })
             .Select(g => new MyGroupedData() { Rows = g.ToList(), Netto = g.Sum(z => z.Get<decimal>("Netto")) });
-        return ret;
     }
     public override string GetFehlerHeader()
     {

@@ -29,13 +29,10 @@ namespace CaldeNex
             {
                 // PoliceNr is padded with zeros to nine digits and prefixed with the ag column,
                 // e.g. ag "5" and "1234" give "5000001234"; more than nine digits throws.
-                string s1 = r["PoliceNr"].ToString()!;
-                string s2 = r["ag"].ToString()!;
+                string policeNr = r["PoliceNr"].ToString()!;
+                string ag = r["ag"].ToString()!;
 
-                string s3 = s2 + new string('0', 9 - s1.Length) + s1;
-
-
-                r["PoliceNr"] = s3;
+                r["PoliceNr"] = ag + new string('0', 9 - policeNr.Length) + policeNr;
             }
         }
         public override string GetFehlerHeader()
@@ -58,8 +55,8 @@ namespace CaldeNex
             var groupedData = dtImport.AsEnumerable()
            .GroupBy(r => new//Nach VS-Schein-Nr
            {
-               col1 = r["PoliceNr"],
-               col2 = r["Faelligkeit"],
+               PoliceNr = r["PoliceNr"],
+               Faelligkeit = r["Faelligkeit"],
            })
            .Select(g => new MyGroupedData()
            {

@@ -23,7 +23,7 @@ public class Vema : ProvImporto
 	{
 		// Rows with the same policy number, commission type and due date form one group. Netto is
 		// their sum, so 12.50 and -2.50 give 10.00.
-		var xx = dtImport.AsEnumerable().GroupBy(r => new { PoliceNr = r["PoliceNr"], PROVART = r["PROVART"], Faelligkeit = r["Faelligkeit"] })
+		return dtImport.AsEnumerable().GroupBy(r => new { PoliceNr = r["PoliceNr"], PROVART = r["PROVART"], Faelligkeit = r["Faelligkeit"] })
 				.Select(g =>
 					new MyGroupedData()
 					{
@@ -31,7 +31,6 @@ public class Vema : ProvImporto
 						Netto = g.Sum(z => z.Get<decimal>("Netto"))
 					}
 				);
-		return xx;
 	}
 
 }

@@ -158,7 +158,6 @@ namespace CaldeNex
             string strIsin = VertragFond.ISIN?.Replace("'", "''");
 
             VertragFond.Erkennung = 0;
-            var dt = base.dt;
             // A row matches on policy number plus either WKN or ISIN. An optional status condition
             // is appended, and the first matching row wins.
             var dr = dt.Select($"PoliceNr = '{strPolicenummer}' AND (WKN = '{strWkn}' OR ISIN = '{strIsin}') {(string.IsNullOrWhiteSpace(strStatusFilter) ? "" : " AND " + strStatusFilter)}").FirstOrDefault();

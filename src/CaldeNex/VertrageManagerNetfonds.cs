@@ -17,13 +17,11 @@ namespace CaldeNex
     #region Konstruktoren
 
     /// <summary>
-    /// The base constructor already receives the same table. Input is set again here so that
-    /// LoadVertraege can bulk copy it.
+    /// The base constructor keeps the table in Input, which LoadVertraege bulk copies.
     /// </summary>
     public VertrageManagerNetfonds(DataTable dt)
       : base(dt)
     {
-      Input = dt;
     }
 
     #endregion
