@@ -33,10 +33,10 @@ namespace CaldeNex
             base.Normalize(dt);
 
             // Zelle 1 trimmen
-            RepalceTrim(dt, 1);
+            ReplaceTrim(dt, 1);
 
             //Zelle 24 trimmen
-            RepalceTrim(dt, 24);
+            ReplaceTrim(dt, 24);
 
             //Zeilen ohne SNR loeschen
             dt.RemoveRows((r) => "".Equals(r["PoliceNr"].ToString().Trim()));

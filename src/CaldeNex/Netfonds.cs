@@ -60,7 +60,7 @@ namespace CaldeNex
             // VertragFond, the base result stays as it is.
             if (r["Vertrag"] is VertragFond v && provArtDaten == "EAP/LAP")
             {
-                var lowered = v.PovisionsartZurErkennung.ToLowerInvariant();
+                var lowered = v.ProvisionsartZurErkennung.ToLowerInvariant();
                 if (lowered == "abschlussprovision")
                 {
                     // This gives EAP only when the status group is not "vertrag" and the payment

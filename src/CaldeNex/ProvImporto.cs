@@ -242,7 +242,7 @@ public abstract class ProvImporto
     /// <summary>
     /// Entfernt führende und folgende Leerzeichen in der Spalte mit dem Index spalte.
     /// </summary>
-    protected static void RepalceTrim(DataTable dt, int spalte)
+    protected static void ReplaceTrim(DataTable dt, int spalte)
     {
         foreach (DataRow r in dt.Rows)
             if (r[spalte] is string wert)

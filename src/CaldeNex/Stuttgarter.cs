@@ -95,9 +95,9 @@ namespace CaldeNex
         public override void Fehler(string Nachricht, DataRow r)
         {
             var VN_Name = r.Get<string>("VN_Name");
-            var Beitrag = r.Get<string>("Netto");
+            var Betrag = r.Get<string>("Netto");
 
-            Fehler($"{Nachricht};{VN_Name};{Beitrag}");
+            Fehler($"{Nachricht};{VN_Name};{Betrag}");
         }
 
         protected override IEnumerable<MyGroupedData> GetGroupedData()

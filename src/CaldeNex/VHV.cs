@@ -51,10 +51,10 @@ namespace CaldeNex
             base.Normalize(dt);
 
             // Zelle 1 trimmen
-            RepalceTrim(dt, 1);
+            ReplaceTrim(dt, 1);
 
             //Zelle 13 trimmen
-            RepalceTrim(dt, 13);
+            ReplaceTrim(dt, 13);
 
             //Zeilen ohne SNR loeschen
             dt.RemoveRows((r) => "".Equals(r["PoliceNr"].ToString()));

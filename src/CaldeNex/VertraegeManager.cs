@@ -158,14 +158,14 @@ namespace CaldeNex
             // If nothing has been loaded yet, or the load returned no rows, Erkennung stays 0 and
             // no exception is thrown.
             if (dt?.Rows.Count > 0 && VertraegeLookup.Count > 0) {
-                var vertragsVorVermmlung = VertraegeLookup
+                var treffer = VertraegeLookup
                     .Where(vl => vl.PolicenNr == strPolicenummer && (StatusFilter == null || StatusFilterNotIn != StatusFilter.Contains(vl.StatusBez)))
                     .FirstOrDefault();
 
 
                 // FirstOrDefault on a value tuple yields (null, null, 0) when nothing matches, so
                 // ID 0 stands for "not found".
-                var (PolicenNr, StatusBez, ID) = vertragsVorVermmlung;
+                var (PolicenNr, StatusBez, ID) = treffer;
 
 
                 // This relies on real contract IDs being greater than 0. Only then is the full row

@@ -11,7 +11,7 @@ namespace CaldeNex
     public string WKN { get; set; }
     public string ISIN { get; set; }
 
-    public string PovisionsartZurErkennung { get; set; }
+    public string ProvisionsartZurErkennung { get; set; }
 
 
     /// <summary>
@@ -23,7 +23,7 @@ namespace CaldeNex
 
       WKN = (row["WKN"] != DBNull.Value) ? row["WKN"].ToString() : null;
       ISIN = (row["ISIN"] != DBNull.Value) ? row["ISIN"].ToString() : null;
-      PovisionsartZurErkennung = row["PROVART"].ToString();
+      ProvisionsartZurErkennung = row["PROVART"].ToString();
 
     }
   }
