@@ -29,7 +29,7 @@ public class BuchungenTests
             var k = new Dictionary<string, string> { ["K"] = "1" };
             Assert.Equal(("Immobilie ohne USt", "81", "9"), (ge.ToString(), ge.StoResKonto.Expand(k).Soll, ge[Stornoreserve].Vorlage));
             // Eine Seite ohne Vorlage der Art bleibt beim Einsetzen null.
-            Assert.Equal(("71", null), (ge.NextoKonten(k).Soll, ge.NextoKonten(k).Haben));
+            Assert.Equal(("71", null), (ge.NettoKonten(k).Soll, ge.NettoKonten(k).Haben));
         }
         finally { File.Delete(datei); }
     }

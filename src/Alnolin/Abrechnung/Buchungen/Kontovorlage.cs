@@ -70,14 +70,14 @@ namespace Alnolin.Abrechnung.Buchungen
       Haben = Habens.SingleOrDefault(k => k.Art == Art);
     }
 
-    public ArxtenKonto Expand(IDictionary<string, string> p) => new ArxtenKonto(this, p);
+    public ArtenKonten Expand(IDictionary<string, string> p) => new ArtenKonten(this, p);
   }
-  public struct ArxtenKonto
+  public struct ArtenKonten
   {
     public string Soll { get; set; }
     public string Haben { get; set; }
 
-    public ArxtenKonto(ArtenKonto ak, IDictionary<string, string> p)
+    public ArtenKonten(ArtenKonto ak, IDictionary<string, string> p)
     {
       Soll = ak.Soll?.Expand(p);
       Haben = ak.Haben?.Expand(p);
@@ -114,9 +114,9 @@ namespace Alnolin.Abrechnung.Buchungen
     public ArtenKonto BruttoKonto => new ArtenKonto(Soll, Haben, Kontovorlage.Arten.Brutto);
     public ArtenKonto StoResKonto => new ArtenKonto(Soll, Haben, Kontovorlage.Arten.Stornoreserve);
 
-    public ArxtenKonto NextoKonten(IDictionary<string, string> p) => NettoKonto.Expand(p);
-    public ArxtenKonto BruxtoKonten(IDictionary<string, string> p) => BruttoKonto.Expand(p);
-    public ArxtenKonto StoRexKonten(IDictionary<string, string> p) => StoResKonto.Expand(p);
+    public ArtenKonten NettoKonten(IDictionary<string, string> p) => NettoKonto.Expand(p);
+    public ArtenKonten BruttoKonten(IDictionary<string, string> p) => BruttoKonto.Expand(p);
+    public ArtenKonten StoResKonten(IDictionary<string, string> p) => StoResKonto.Expand(p);
   }
 
   public class ProvKonto : Konto
@@ -129,10 +129,10 @@ namespace Alnolin.Abrechnung.Buchungen
     public HICKategorien Kategorie { get; set; }
     public static IEnumerable<HICProvKonto> Load(string Filename)
     {
-      Type[] a1 = new[] { typeof(ProvKonto), typeof(HICProvKonto) };
+      Type[] zusatztypen = new[] { typeof(ProvKonto), typeof(HICProvKonto) };
       // The extra types let the XML hold derived elements under the root ArrayOfKonto. Store
       // writes with the same settings, so files round-trip.
-      XmlSerializer xml = new XmlSerializer(typeof(List<Konto>), null, a1, new XmlRootAttribute("ArrayOfKonto"), null);
+      XmlSerializer xml = new XmlSerializer(typeof(List<Konto>), null, zusatztypen, new XmlRootAttribute("ArrayOfKonto"), null);
       object o = null;
       using (FileStream fstr = new FileStream(Filename, FileMode.Open))
         o = xml.Deserialize(fstr);
@@ -143,8 +143,8 @@ namespace Alnolin.Abrechnung.Buchungen
 
     public static void Store(string Filename, List<Konto> l)
     {
-      Type[] a1 = new[] { typeof(ProvKonto), typeof(HICProvKonto) };
-      XmlSerializer xml = new XmlSerializer(typeof(List<Konto>), null, a1, new XmlRootAttribute("ArrayOfKonto"), null);
+      Type[] zusatztypen = new[] { typeof(ProvKonto), typeof(HICProvKonto) };
+      XmlSerializer xml = new XmlSerializer(typeof(List<Konto>), null, zusatztypen, new XmlRootAttribute("ArrayOfKonto"), null);
       // FileMode.Create overwrites an existing file.
       using (FileStream fstr = new FileStream(Filename, FileMode.Create))
         xml.Serialize(fstr, l);
@@ -160,8 +160,8 @@ namespace Alnolin.Abrechnung.Buchungen
     public HICKategorien Kategorie { get; set; }
     public static IEnumerable<HICGEKonto> Load(string Filename)
     {
-      Type[] a1 = new[] { typeof(GEKonto), typeof(HICGEKonto) };
-      XmlSerializer xml = new XmlSerializer(typeof(List<Konto>), null, a1, new XmlRootAttribute("ArrayOfKonto"), null);
+      Type[] zusatztypen = new[] { typeof(GEKonto), typeof(HICGEKonto) };
+      XmlSerializer xml = new XmlSerializer(typeof(List<Konto>), null, zusatztypen, new XmlRootAttribute("ArrayOfKonto"), null);
       object o = null;
       using (FileStream fstr = new FileStream(Filename, FileMode.Open))
         o = xml.Deserialize(fstr);
@@ -172,8 +172,8 @@ namespace Alnolin.Abrechnung.Buchungen
 
     public static void Store(string Filename, List<Konto> Konten)
     {
-      Type[] a1 = new[] { typeof(GEKonto), typeof(HICGEKonto) };
-      XmlSerializer xml = new XmlSerializer(typeof(List<Konto>), null, a1, new XmlRootAttribute("ArrayOfKonto"), null);
+      Type[] zusatztypen = new[] { typeof(GEKonto), typeof(HICGEKonto) };
+      XmlSerializer xml = new XmlSerializer(typeof(List<Konto>), null, zusatztypen, new XmlRootAttribute("ArrayOfKonto"), null);
       using (FileStream fstr = new FileStream(Filename, FileMode.Create))
         xml.Serialize(fstr, Konten);
     }
