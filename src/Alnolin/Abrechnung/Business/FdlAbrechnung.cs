@@ -66,31 +66,31 @@ namespace Alnolin.Abrechnung.Business
         {
             switch (Meldung)
             {
-                case 1:
+                case MSG_AUSGESCHIEDEN_EAP:
                     this.Melden("Da der Mitarbeiter ausgeschieden ist und keine Sonderregelung bzgl. trotzdem fortzuführender Abrechnung besteht, wird die gesamte EAP in die Stornoreserve gebucht.");
                     break;
-                case 2:
+                case MSG_AUSGESCHIEDEN:
                     this.Melden("Da der Mitarbeiter ausgeschieden ist und keine Sonderregelung bzgl. trotzdem fortzuführender Abrechnung besteht, wird die gesamte Provision auf das Hauptkonto des Mandanten gebucht.");
                     break;
-                case 3:
+                case MSG_NUR_AV:
                     this.Melden($"Wegen der Verteilungsart \"{this.g.Verteilungsart}\" kriegt {this.Ebene.Name} die volle Bruttoprovision von {this.Brutto} Euro.");
                     break;
-                case 4:
+                case MSG_PROVISION:
                     this.Melden($"{this.Brutto} Euro ({this.Prozente.Prozent}% - Struktur) für {this.Ebene.Name}");
                     break;
-                case 5:
+                case MSG_BANK_GESPRENGT:
                     this.Melden("BruttoProvision wird auf 0 gesetzt, da der Teamleiter weniger bekommen soll als sein Mitarbeiter");
                     break;
-                case 6:
+                case MSG_VERTEILUNG:
                     this.Melden($"Brutto {this.Brutto} Euro = Netto {this.Netto} Euro + Stornoreserve {this.Stornoreserve} Euro.");
                     break;
-                case 7:
+                case MSG_PROZENTE_NULL:
                     this.Melden("Die Prozente sind 0, daher soll auf das Hauptkonto des Mandanten gebucht werden (lt. OM 15.03.11 u. IL 17.03.11)");
                     break;
-                case 8:
+                case MSG_ALLES_NULL:
                     this.Melden("Provision, Einheiten und Prozente sind 0, daher wird der ganze Eintrag ignoriert");
                     break;
-                case 9:
+                case MSG_DV:
                     this.Melden("Für den Mitarbeiter liegt bei der Gesellschaft ein aktiver Direktvertrag für die Spartengruppe vor, weshalb Brutto, Netto und Stornoreserve auf Null gesetzt werden.");
                     break;
             }
@@ -161,7 +161,7 @@ namespace Alnolin.Abrechnung.Business
             if (this.Prozente.Prozent == 0.00m)
             {
                 this.AktuellerMitarbeiter = this.v.Hauptkonto;
-                this.Melden(7);
+                this.Melden(MSG_PROZENTE_NULL);
             }
             return true;
         }
@@ -176,7 +176,7 @@ namespace Alnolin.Abrechnung.Business
         private void NurAVProvision()
         {
             this.Brutto = Team.Verteilungsbetrag;
-            this.Melden(3);
+            this.Melden(MSG_NUR_AV);
         }
 
         private void StandardProvision()
@@ -184,7 +184,7 @@ namespace Alnolin.Abrechnung.Business
             // Each level gets its cumulative percentage of the amount to distribute, minus what
             // lower levels already used. Example: 1000 at 30% with 200 used gives 100.
             this.Brutto = Vertrag.MR2((Team.Verteilungsbetrag * Prozente.Prozent / 100m) - Team.Verbraucht);
-            this.Melden(4);
+            this.Melden(MSG_PROVISION);
         }
 
         private void CheckNegativProvision()
@@ -192,11 +192,10 @@ namespace Alnolin.Abrechnung.Business
             // The sign of the gross must match the sign of the amount to distribute, so positive
             // and negative amounts are both handled. A mismatch means this level earns less than
             // the levels below it, and its gross is set to zero.
-            var b = Brutto < 0.00m ^ Team.Verteilungsbetrag < 0.00m;
-            if (b)
+            if (Brutto < 0.00m ^ Team.Verteilungsbetrag < 0.00m)
             {
                 this.Brutto = 0m;
-                this.Melden(5);
+                this.Melden(MSG_BANK_GESPRENGT);
             }
         }
 
@@ -208,27 +207,27 @@ namespace Alnolin.Abrechnung.Business
         {
             this.Team.Verbraucht += this.Brutto;
             // Example: factor 1, 10% reserve, gross 100 gives a reserve of 10.00 and a net of 90.
-            var d = Vertrag.MR2(this.Prozente.Stornofaktor * this.g.Stornoprozent * this.Brutto / 100m);
-            if (d * this.Brutto < 0.00m)
+            var stornoreserve = Vertrag.MR2(this.Prozente.Stornofaktor * this.g.Stornoprozent * this.Brutto / 100m);
+            if (stornoreserve * this.Brutto < 0.00m)
             {
                 throw new Exception("Brutto und Stornoreserve hätten aufgrund von Stornofaktor oder Stornoprozenten aus Prozenten oder Formel verschiedenes Vorzeichen. Das ist unzulässig!");
             }
             // The reserve is capped at the gross in absolute terms, so the net never flips its
             // sign.
-            this.Stornoreserve = (this.Brutto < 0.00m) ? Math.Max(d, this.Brutto) : Math.Min(d, this.Brutto);
+            this.Stornoreserve = (this.Brutto < 0.00m) ? Math.Max(stornoreserve, this.Brutto) : Math.Min(stornoreserve, this.Brutto);
             this.Netto = this.Brutto - this.Stornoreserve;
 
-            this.Melden(6);
+            this.Melden(MSG_VERTEILUNG);
         }
 
         public bool IsAllesNull()
         {
-            var r = this.Brutto == 0.00m && this.f.Einheiten == 0.00m && Prozente.Prozent == 0.00m;
-            if (r)
+            var allesNull = this.Brutto == 0.00m && this.f.Einheiten == 0.00m && Prozente.Prozent == 0.00m;
+            if (allesNull)
             {
-                this.Melden(8);
+                this.Melden(MSG_ALLES_NULL);
             }
-            return r;
+            return allesNull;
         }
 
         /// <summary>
@@ -237,8 +236,7 @@ namespace Alnolin.Abrechnung.Business
         /// </summary>
         public void CheckErfolgskonto()
         {
-            var f = this.v.dm.Erfolgskonten[this.v.Mandant].Contains(this.AktuellerMitarbeiter);
-            if (f)
+            if (this.v.dm.Erfolgskonten[this.v.Mandant].Contains(this.AktuellerMitarbeiter))
             {
                 this.Team.Abrechnung.Erfolgsprovision += this.Brutto;
             }
@@ -250,28 +248,28 @@ namespace Alnolin.Abrechnung.Business
         /// </summary>
         public void CheckAusgeschieden()
         {
-            var d = false;
+            var ausgeschieden = false;
             if (!this.Ebene.WeiterAbrechnen)
             {
                 // Without a settlement date, today's date is used.
-                var a = (this.f.Abrechnungsdatum ?? DateTime.Now).Date;
-                var n = this.Ebene.MMZeitraum.Contains(a);
-                var y = this.Ebene.MMZeitraum.Contains(this.f.Vergleichsdatum);
-                switch ((n ? 1 : 0) + (y ? 2 : 0))
+                var abrechnungstag = (this.f.Abrechnungsdatum ?? DateTime.Now).Date;
+                var aktivAmAbrechnungstag = this.Ebene.MMZeitraum.Contains(abrechnungstag);
+                var aktivAmVergleichsdatum = this.Ebene.MMZeitraum.Contains(this.f.Vergleichsdatum);
+                switch ((aktivAmAbrechnungstag ? 1 : 0) + (aktivAmVergleichsdatum ? 2 : 0))
                 {
                     case 0:
-                        d = true;
+                        ausgeschieden = true;
                         break;
                     case 1:
                         // This throws when the advisor was active at settlement but not on the
                         // comparison date.
                         throw new Exception("Der Provisionsempfänger war zum Stichtag nicht für den Mandanten tätig!");
                     case 2:
-                        d = !this.v.dm.ManEinstellungen.ZahltProvAnAusgeschiedene(this.Ebene.Mandant);
+                        ausgeschieden = !this.v.dm.ManEinstellungen.ZahltProvAnAusgeschiedene(this.Ebene.Mandant);
                         break;
                 }
             }
-            if (d)
+            if (ausgeschieden)
             {
                 // For EAP, the recipient stays the same and the whole gross goes into the reserve.
                 // Otherwise the full amount goes to the main account, with type A.
@@ -291,7 +289,7 @@ namespace Alnolin.Abrechnung.Business
 
         private void MeldeAusgeschiedenEAP()
         {
-            this.Melden(1);
+            this.Melden(MSG_AUSGESCHIEDEN_EAP);
         }
 
         private void SetzeAusgeschiedenEAP()
@@ -308,7 +306,7 @@ namespace Alnolin.Abrechnung.Business
 
         private void MeldeAusgeschieden()
         {
-            this.Melden(2);
+            this.Melden(MSG_AUSGESCHIEDEN);
         }
 
 
@@ -324,13 +322,12 @@ namespace Alnolin.Abrechnung.Business
 
             var dv = this.v.dm.Direktvertraege[this.AktuellerMitarbeiter, this.v.Gesellschaft, this.f.IsSP, this.f.Vergleichsdatum, null, this.v.Spartengruppe];
             // This collects the superiors up to, but not including, the current recipient.
-            var vorgesetzte = Team.Vorgesetzte.TakeWhile(v => v.Vorgesetzter != AktuellerMitarbeiter).Select(v => v.Vorgesetzter);
+            var vorgesetzte = Team.Vorgesetzte.TakeWhile(ebene => ebene.Vorgesetzter != AktuellerMitarbeiter).Select(ebene => ebene.Vorgesetzter);
             var team2 = this.f.Team2Betrag != 0;
 
             var dveinreichen = dv != null && this.IsTeam1 && (!team2 || this.v.DV1trotzAV2) && vorgesetzte.All(m => (this.v.GetSpDv(m) ?? this.v.GetDv(m)) != null);
-            var b2 = !this.f.IsSP;
 
-            dveinreichen &= b2;
+            dveinreichen &= !this.f.IsSP;
             dveinreichen = dveinreichen && this.Team.UnterDVdesAV1eingereicht;
 
             if (dveinreichen)

@@ -18,18 +18,18 @@ namespace Alnolin.Abrechnung.Business
         /// </summary>
         internal void Add()
         {
-            decimal f, d;
+            decimal mandant, konto;
             if (this.g.IsNormal)
             {
                 this.Melden("Gemäß Verteilungsart \"Normal\" wird der Override auf den Abrechnungsmandanten(!) gebucht.");
-                f = this.f.Abrechnungsmandant;
-                d = v.Hauptkonto;
+                mandant = this.f.Abrechnungsmandant;
+                konto = v.Hauptkonto;
             }
             else
             {
                 this.Melden("Gemäß Verteilungsart \"" + this.g.Verteilungsart + "\" wird der Override auf das Hauptkonto des Holdingmandanten gebucht.");
-                f = v.HoldingMandant;
-                d = v.dm.ManEinstellungen.HauptkontoFor(v.HoldingMandant);
+                mandant = v.HoldingMandant;
+                konto = v.dm.ManEinstellungen.HauptkontoFor(v.HoldingMandant);
             }
             // The override amount is passed twice, once as gross and once as net, so no
             // cancellation reserve is held back.
@@ -37,13 +37,13 @@ namespace Alnolin.Abrechnung.Business
                 this.v,
                 this.f,
                 this.g.Geldeingangsmandant,
-                d,
+                konto,
                 this.f.Override,
                 this.f.Override,
                 this.f.Einheiten,
-                f,
+                mandant,
                 Beteiligungsarten.Override,
-                d,
+                konto,
                 null,
                 null,
                 this.Abrechnung.Username
