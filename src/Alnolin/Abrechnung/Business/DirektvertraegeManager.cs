@@ -19,11 +19,11 @@ public class Direktvertrag
 
     public string Nummer;
 
-    public Direktvertrag(decimal mitarbeiter, decimal gesellschaften, bool sP, DateTime beginn, DateTime ende, string spartengruppe, string nummer)
+    public Direktvertrag(decimal mitarbeiter, decimal gesellschaften, bool sp, DateTime beginn, DateTime ende, string spartengruppe, string nummer)
     {
         Mitarbeiter = mitarbeiter;
         Gesellschaft = gesellschaften;
-        SP = sP;
+        SP = sp;
         Zeitraum = new(beginn, ende);
         Spartengruppe = spartengruppe;
         Nummer = nummer;

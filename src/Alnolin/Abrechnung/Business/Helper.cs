@@ -77,16 +77,16 @@ namespace Alnolin.Abrechnung.Business
         {
             // Duplicate IDs are removed before building the IN list; with no IDs the query is
             // skipped and an empty result returned.
-            decimal[] untheilbareIDs = vertragsIDs.Distinct().ToArray();
+            decimal[] eindeutigeIDs = vertragsIDs.Distinct().ToArray();
 
             Dictionary<decimal, Dictionary<string, string>> ergebnis = new Dictionary<decimal, Dictionary<string, string>>();
 
-            if (untheilbareIDs.Length == 0)
+            if (eindeutigeIDs.Length == 0)
                 return ergebnis;
 
-            using (DataTable tblLies = connection.Fill($"SELECT * FROM VertragsKonstanten WHERE VertragsID In ({untheilbareIDs.Concatenate(",")})"))
+            using (DataTable tblVertragsKonstanten = connection.Fill($"SELECT * FROM VertragsKonstanten WHERE VertragsID In ({eindeutigeIDs.Concatenate(",")})"))
             {
-                foreach (DataRow row in tblLies.Rows)
+                foreach (DataRow row in tblVertragsKonstanten.Rows)
                 {
                     decimal vertragsID = (decimal)row["VertragsID"];
 
@@ -162,7 +162,7 @@ namespace Alnolin.Abrechnung.Business
 
         public static List<string> GetAllNames(DbConnection Connection)
         {
-            return Connection.GetColumnNames("VertragsKonstanten", "dbo"); ;
+            return Connection.GetColumnNames("VertragsKonstanten", "dbo");
         }
 
 
@@ -255,7 +255,7 @@ namespace Alnolin.Abrechnung.Business
             string strStmt = $@"
         SELECT  ID, Eingang, Ausgang, '' AS Faktor 
         FROM    Provisionsformel 
-        WHERE   Updatedatum >= ISNULL(FaktorDatum, '1950-01-01')";              ;
+        WHERE   Updatedatum >= ISNULL(FaktorDatum, '1950-01-01')";
 
             // Daten aus Provisionsformel ziehen
             DataTable dt = connection.Fill(strStmt);
@@ -331,7 +331,7 @@ namespace Alnolin.Abrechnung.Business
 
             if (strGarantie != null)
                 if (strGarantie.Contains(',') && Debugger.IsAttached)
-                    Debugger.Break(); ;
+                    Debugger.Break();
 
             return strGarantie;
         }

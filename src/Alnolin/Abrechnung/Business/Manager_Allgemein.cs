@@ -72,9 +72,9 @@ namespace Alnolin.Abrechnung.Business
 
             using (var connection = Alnolin.DBSpecial.Helper.ConnectionManager.GetConnection(null, null, null))
             {
-                var Events = connection.Fill(sql);
+                var daten = connection.Fill(sql);
 
-                foreach (DataRow dr in Events.Rows)
+                foreach (DataRow dr in daten.Rows)
                 {
                     var Mandant = (decimal) dr["Mandanten"];
                     var mitarbeiter = (decimal) dr["Mitarbeiter"];
@@ -100,15 +100,15 @@ namespace Alnolin.Abrechnung.Business
         {
             get
             {
-                var musterDict = Stufen.NullDef(Mandant);
-                if (musterDict is null) return default;
+                var mandantenStufen = Stufen.NullDef(Mandant);
+                if (mandantenStufen is null) return default;
 
-                var muster = musterDict.NullDef(Mitarbeiter);
-                if (muster is null) return default;
+                var mitarbeiterStufen = mandantenStufen.NullDef(Mitarbeiter);
+                if (mitarbeiterStufen is null) return default;
 
                 // Returns the first stored period containing the date; overlapping periods for the
                 // same employee resolve by load order.
-                return muster.FirstOrDefault(s => s.Zeitraum.Contains(Stichtag));
+                return mitarbeiterStufen.FirstOrDefault(s => s.Zeitraum.Contains(Stichtag));
             }
         }
     }
@@ -208,9 +208,7 @@ namespace Alnolin.Abrechnung.Business
                                 .GroupBy(a => Convert.ToDecimal(a["MandantenID"]))
                                 .OrderBy(Mandanten => Mandanten.Key);
 
-                var dict = grouped.ToDictionary(gdc => gdc.Key, gdc => gdc.Select(r => Convert.ToDecimal(r["MitarbeiterID"])).ToArray());
-
-                return dict;
+                return grouped.ToDictionary(gdc => gdc.Key, gdc => gdc.Select(r => Convert.ToDecimal(r["MitarbeiterID"])).ToArray());
             }
         }
 

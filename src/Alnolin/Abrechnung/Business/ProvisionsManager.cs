@@ -19,9 +19,9 @@ namespace Alnolin.Abrechnung.Business
             DataTable tabelle = new();
             PropertyInfo[] properties = typeof(T).GetProperties();
 
-            foreach (PropertyInfo properti in properties) 
+            foreach (PropertyInfo property in properties) 
             {
-                tabelle.Columns.Add(properti.Name, Nullable.GetUnderlyingType(properti.PropertyType) ?? properti.PropertyType);
+                tabelle.Columns.Add(property.Name, Nullable.GetUnderlyingType(property.PropertyType) ?? property.PropertyType);
             }
 
             foreach (T objekt in buchungen)
@@ -42,12 +42,10 @@ namespace Alnolin.Abrechnung.Business
         /// </summary>
         internal static void PrepareDezimalwerte(DataTable daten, DbConnection connection, DbTransaction transaction, string tabelle, Dictionary<string, string> mapping, bool umgekehrt = false)
         {
-            Dictionary<string, (byte Precision, byte Scale)> spalteninfo = new(StringComparer.OrdinalIgnoreCase);
+            Dictionary<string, (byte Typ, byte Scale)> spalteninfo = new(StringComparer.OrdinalIgnoreCase);
             using (var commandschema = connection.CreateCommand())
             {
                 commandschema.Transaction = transaction;
-                // The second column read is system_type_id, so the field named Precision holds the
-                // SQL type ID, not a precision.
                 commandschema.CommandText = @"SELECT name, system_type_id, scale FROM sys.columns WHERE object_id = OBJECT_ID(@Tabelle)";
                 DbParameter paramname = commandschema.CreateParameter();
                 paramname.ParameterName = "@Tabelle";
@@ -66,7 +64,7 @@ namespace Alnolin.Abrechnung.Business
                 // Throws if the mapped table column does not exist in the table.
                 var info = spalteninfo[umgekehrt ? Kv.Key : Kv.Value];
                 // Only columns whose type ID is 106 or 108 are adjusted.
-                if (info.Precision == 106 || info.Precision == 108)
+                if (info.Typ == 106 || info.Typ == 108)
                 {
                     var spalteNummer = daten.Columns[spalte];
                     foreach (DataRow zeile in daten.Rows)

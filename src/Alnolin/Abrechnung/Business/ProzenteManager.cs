@@ -34,10 +34,10 @@ public class Prozente
 
     public string Spartengruppe;
 
-    public Prozente(decimal prozent, decimal bPProzent, decimal stornoreserve, decimal mitarbeiter, decimal produkt, decimal stufe, decimal mandant, DateTime beginn, DateTime ende, string sparte, string formel, string provArt, bool pauschal, string spartengruppe)
+    public Prozente(decimal prozent, decimal bpProzent, decimal stornoreserve, decimal mitarbeiter, decimal produkt, decimal stufe, decimal mandant, DateTime beginn, DateTime ende, string sparte, string formel, string provArt, bool pauschal, string spartengruppe)
     {
         Prozent = prozent;
-        BPProzent = bPProzent;
+        BPProzent = bpProzent;
         Stornoreserve = stornoreserve;
         Mitarbeiter = mitarbeiter;
         Produkt = produkt;
