@@ -45,7 +45,7 @@ internal static class ImportCsv
         {
             // Empty fields are stored as null. A line with more fields than headers makes Rows.Add
             // throw, while shorter lines leave the remaining columns empty.
-            table.Rows.Add([.. parser.ReadFields()!.Select(value => string.IsNullOrEmpty(value) ? null : (object)value)]);
+            table.Rows.Add([.. parser.ReadFields()!.Select(value => string.IsNullOrEmpty(value) ? null : value)]);
         }
 
         return table;
