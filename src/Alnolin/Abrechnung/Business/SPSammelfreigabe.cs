@@ -51,16 +51,8 @@ public class SPSammelfreigabe : Sammelfreigabe
             throw new VertragNotFoundException("Vertrag muss existieren!");
         // An ID is taken only when results are persisted; trial runs leave ID null.
         decimal? ID = Persistieren ? DorbenexHelper.GetNewID("Provisionseingang", Connection, null) : null;
-        var freigabe = new Freigabe {
-            ID = ID,
-            Provisionsart = ProvisionsArt,
-            Vergleichsdatum = Jetzt,
-            Abrechnungsmandant = MandantenID,
-            Freigabedatum = Jetzt,
-            Faelligkeit = Jetzt,
-            VertragsID = vertrag.ID,
-            Auftrag = Auftrag
-        };
+        Freigabe freigabe = NeueFreigabe(vertrag, MandantenID, ProvisionsArt);
+        freigabe.ID = ID;
         Provisionsformel formel = FormelCache.FirstOrDefault(pf => pf.Mandant == MandantenID && pf.ProvisionsArt == ProvisionsArt && pf.Produkt == vertrag.Produkt);
         if (formel == null)
         {
